@@ -1492,7 +1492,7 @@ namespace MaceThunderbrand
                     // map. Otherwise this falls through to the even tint.
                     if (cracks != null && i < headMesh.subMeshCount && custom.HasProperty("_EmissionMap"))
                     {
-                        Texture2D map = UvPaint.BuildEmission(src[i].mainTexture, headMesh, i, cracks, crackColor, CrackIntensity.Value);
+                        Texture2D map = CrackPaint.Build(src[i].mainTexture, headMesh, i, cracks, crackColor, CrackIntensity.Value, 1f, 512);
                         if (map != null)
                         {
                             custom.SetTexture("_EmissionMap", map);

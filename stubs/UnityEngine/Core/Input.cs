@@ -1,0 +1,91 @@
+// Stand-in for the Unity engine (UnityEngine): Input (keys fed by the host through Press/Hold) and KeyCode.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> s_press = new HashSet<KeyCode>(), s_holds = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+
+        /// Stand-in only: the key goes down during the next frame and is held for that frame only.
+        public static void Press(KeyCode key) => s_press.Add(key);
+        /// Stand-in only: holds the key from the next frame on (true) or releases it (false).
+        public static void Hold(KeyCode key, bool held) { if (held) s_holds.Add(key); else s_holds.Remove(key); }
+
+        internal static void BeginFrame()
+        {
+            var now = new HashSet<KeyCode>(s_holds);
+            now.UnionWith(s_press);
+            s_down = new HashSet<KeyCode>(now);
+            s_down.ExceptWith(s_held);
+            s_down.UnionWith(s_press);
+            s_up = new HashSet<KeyCode>(s_held);
+            s_up.ExceptWith(now);
+            s_held = now;
+            s_press.Clear();
+        }
+        internal static void EndFrame() { s_down.Clear(); s_up.Clear(); }
+        internal static void Clear() { s_press.Clear(); s_holds.Clear(); s_held.Clear(); s_down.Clear(); s_up.Clear(); }
+
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetKeyDown(string name) => GetKeyDown(Key(name));
+        public static bool GetKey(string name) => GetKey(Key(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(Key(name));
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool anyKey => s_held.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+
+        // The engine's key names: "a", "1", "space", "left shift", "up", "[1]", "mouse 0", "f1"...
+        static KeyCode Key(string name)
+        {
+            string n = (name ?? "").Trim().ToLowerInvariant();
+            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
+            if (n.Length == 3 && n[0] == '[' && n[2] == ']' && n[1] >= '0' && n[1] <= '9') return KeyCode.Keypad0 + (n[1] - '0');
+            if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int b)) return KeyCode.Mouse0 + b;
+            switch (n)
+            {
+                case "up": return KeyCode.UpArrow;
+                case "down": return KeyCode.DownArrow;
+                case "left": return KeyCode.LeftArrow;
+                case "right": return KeyCode.RightArrow;
+                case "enter": return KeyCode.Return;
+                case "esc": return KeyCode.Escape;
+            }
+            if (Enum.TryParse(n.Replace(" ", "").Replace("ctrl", "control"), true, out KeyCode k) && !int.TryParse(n, out _)) return k;
+            throw new ArgumentException("Input Key named: " + name + " is unknown");
+        }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270,
+        KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304,
+        RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+        RightCommand = 309, LeftCommand = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313,
+        Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4,
+        JoystickButton5, JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
+        JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13, JoystickButton14,
+        JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19,
+    }
+}

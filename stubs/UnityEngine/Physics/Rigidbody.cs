@@ -1,0 +1,48 @@
+// Stand-in for the Unity engine's physics (UnityEngine): Rigidbody, moved by Physics.Simulate each fixed step.
+namespace UnityEngine
+{
+    public class Rigidbody : Component
+    {
+        [SerializeField] private bool m_UseGravity = true;
+        [SerializeField] private bool m_IsKinematic;
+        [SerializeField] private float m_Mass = 1f;
+
+        internal Vector3 m_Velocity;
+        internal Vector3 m_AngularVelocity;
+        internal Vector3 m_Accel;       // forces and accelerations waiting for the next step (per second)
+        internal Vector3 m_DeltaV;      // impulses and velocity changes waiting for the next step
+        internal bool m_HasMove;
+        internal Vector3 m_MoveTo;
+        internal bool m_Grounded;
+
+        public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; } }
+        public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; } }
+        public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
+        public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; } }
+        public float mass { get { return m_Mass; } set { m_Mass = value; } }
+
+        /// <summary>The body's world position (its transform's); setting it teleports the body.</summary>
+        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
+
+        /// <summary>Stand-in only: true when the last physics step left the body resting on a collider below it.</summary>
+        public bool grounded { get { return m_Grounded; } }
+
+        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
+
+        /// <summary>Applied at the next physics step, as in the engine (mass divides Force and Impulse).</summary>
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            float m = m_Mass > 1e-7f ? m_Mass : 1e-7f;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Accel += force / m; break;
+                case ForceMode.Acceleration: m_Accel += force; break;
+                case ForceMode.Impulse: m_DeltaV += force / m; break;
+                default: m_DeltaV += force; break;
+            }
+        }
+
+        /// <summary>Moves the body to the position at the next physics step.</summary>
+        public void MovePosition(Vector3 position) { m_HasMove = true; m_MoveTo = position; }
+    }
+}

@@ -1,0 +1,255 @@
+// Stand-in for the Unity engine (UnityEngine): effects data - ParticleSystem's modules, curves, gradients, bursts and particles.
+using System;
+
+namespace UnityEngine
+{
+    public sealed partial class ParticleSystem
+    {
+        public struct MainModule
+        {
+            private readonly ParticleSystem s;
+            internal MainModule(ParticleSystem s) { this.s = s; }
+            public float duration { get => s.m_Duration; set => s.m_Duration = value; }
+            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
+            public bool prewarm { get => s.m_Prewarm; set => s.m_Prewarm = value; }
+            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
+            public MinMaxCurve startDelay { get => s.m_StartDelay; set => s.m_StartDelay = value; }
+            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
+            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
+            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
+            public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
+            public MinMaxCurve gravityModifier { get => s.m_GravityModifier; set => s.m_GravityModifier = value; }
+            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => s.m_SimulationSpace; set => s.m_SimulationSpace = value; }
+            public float simulationSpeed { get => s.m_SimulationSpeed; set => s.m_SimulationSpeed = value; }
+            public ParticleSystemScalingMode scalingMode { get => s.m_ScalingMode; set => s.m_ScalingMode = value; }
+            public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = Math.Max(0, value); }
+        }
+
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem s;
+            internal EmissionModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
+            public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
+            public MinMaxCurve rateOverDistance { get => s.m_RateOverDistance; set => s.m_RateOverDistance = value; }
+            public int burstCount => s.m_Bursts.Length;
+            public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts == null ? 0 : bursts.Length);
+            public void SetBursts(Burst[] bursts, int size)
+            {
+                s.m_Bursts = new Burst[size];
+                if (size > 0) Array.Copy(bursts, s.m_Bursts, size);
+                Array.Resize(ref s.m_BurstsFired, size);
+            }
+            public int GetBursts(Burst[] bursts)
+            {
+                int n = Math.Min(bursts.Length, s.m_Bursts.Length);
+                Array.Copy(s.m_Bursts, bursts, n);
+                return n;
+            }
+            public Burst GetBurst(int index) => s.m_Bursts[index];
+            public void SetBurst(int index, Burst burst) => s.m_Bursts[index] = burst;
+        }
+
+        public struct ShapeModule
+        {
+            private readonly ParticleSystem s;
+            internal ShapeModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_ShapeEnabled; set => s.m_ShapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
+            public float angle { get => s.m_Angle; set => s.m_Angle = value; }
+            public float radius { get => s.m_Radius; set => s.m_Radius = value; }
+            public float arc { get => s.m_Arc; set => s.m_Arc = value; }
+            public Vector3 position { get => s.m_ShapePosition; set => s.m_ShapePosition = value; }
+            public Vector3 rotation { get => s.m_ShapeRotation; set => s.m_ShapeRotation = value; }
+            public Vector3 scale { get => s.m_ShapeScale; set => s.m_ShapeScale = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_ColorEnabled; set => s.m_ColorEnabled = value; }
+            public MinMaxGradient color { get => s.m_Color; set => s.m_Color = value; }
+        }
+
+        public struct SizeOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal SizeOverLifetimeModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_SizeEnabled; set => s.m_SizeEnabled = value; }
+            public MinMaxCurve size { get => s.m_Size; set => s.m_Size = value; }
+        }
+
+        public struct VelocityOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_VelocityEnabled; set => s.m_VelocityEnabled = value; }
+            public MinMaxCurve x { get => s.m_VelX; set => s.m_VelX = value; }
+            public MinMaxCurve y { get => s.m_VelY; set => s.m_VelY = value; }
+            public MinMaxCurve z { get => s.m_VelZ; set => s.m_VelZ = value; }
+            public ParticleSystemSimulationSpace space { get => s.m_VelSpace; set => s.m_VelSpace = value; }
+        }
+
+        /// <summary>Noise settings are kept; the simulation does not apply them.</summary>
+        public struct NoiseModule
+        {
+            private readonly ParticleSystem s;
+            internal NoiseModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.m_NoiseEnabled; set => s.m_NoiseEnabled = value; }
+            public MinMaxCurve strength { get => s.m_NoiseStrength; set => s.m_NoiseStrength = value; }
+            public float frequency { get => s.m_NoiseFrequency; set => s.m_NoiseFrequency = value; }
+        }
+
+        [Serializable]
+        public struct MinMaxCurve
+        {
+            [SerializeField] private ParticleSystemCurveMode m_Mode;
+            [SerializeField] private float m_CurveMultiplier, m_ConstantMin, m_ConstantMax;
+            [SerializeField] private AnimationCurve m_CurveMin, m_CurveMax;
+
+            public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this()
+            { m_Mode = ParticleSystemCurveMode.Curve; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
+            { m_Mode = ParticleSystemCurveMode.TwoCurves; m_CurveMultiplier = multiplier; m_CurveMin = min; m_CurveMax = max; }
+
+            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
+            public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
+            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
+            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
+            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
+            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
+            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
+            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
+
+            public float Evaluate(float time) => Evaluate(time, 1f);
+
+            /// <summary>The value at time (0..1 of a lifetime or duration); lerpFactor picks between the two constants or curves.</summary>
+            public float Evaluate(float time, float lerpFactor)
+            {
+                switch (m_Mode)
+                {
+                    case ParticleSystemCurveMode.TwoConstants: return m_ConstantMin + (m_ConstantMax - m_ConstantMin) * lerpFactor;
+                    case ParticleSystemCurveMode.Curve: return Eval(m_CurveMax, time) * m_CurveMultiplier;
+                    case ParticleSystemCurveMode.TwoCurves:
+                        float a = Eval(m_CurveMin, time), b = Eval(m_CurveMax, time);
+                        return (a + (b - a) * lerpFactor) * m_CurveMultiplier;
+                    default: return m_ConstantMax;
+                }
+            }
+
+            private static float Eval(AnimationCurve c, float t) => c == null ? 1f : c.Evaluate(t);
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        [Serializable]
+        public struct MinMaxGradient
+        {
+            [SerializeField] private ParticleSystemGradientMode m_Mode;
+            [SerializeField] private Gradient m_GradientMin, m_GradientMax;
+            [SerializeField] private Color m_ColorMin, m_ColorMax;
+
+            public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; }
+            public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
+            public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_ColorMin = min; m_ColorMax = max; }
+            public MinMaxGradient(Gradient min, Gradient max) : this()
+            { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
+
+            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
+            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
+            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
+            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
+            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
+            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
+            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
+
+            public Color Evaluate(float time) => Evaluate(time, 1f);
+
+            public Color Evaluate(float time, float lerpFactor)
+            {
+                switch (m_Mode)
+                {
+                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
+                    case ParticleSystemGradientMode.Gradient: return Eval(m_GradientMax, time);
+                    case ParticleSystemGradientMode.TwoGradients: return Color.Lerp(Eval(m_GradientMin, time), Eval(m_GradientMax, time), lerpFactor);
+                    case ParticleSystemGradientMode.RandomColor: return Eval(m_GradientMax, lerpFactor);
+                    default: return m_ColorMax;
+                }
+            }
+
+            private static Color Eval(Gradient g, float t) => g == null ? Color.white : g.Evaluate(t);
+
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        [Serializable]
+        public struct Burst
+        {
+            [SerializeField] private float m_Time, m_RepeatInterval, m_Probability;
+            [SerializeField] private MinMaxCurve m_Count;
+            [SerializeField] private int m_CycleCount;
+
+            public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
+            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
+            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
+                : this(_time, new MinMaxCurve(_minCount, _maxCount)) { m_CycleCount = _cycleCount; m_RepeatInterval = _repeatInterval; }
+            public Burst(float _time, MinMaxCurve _count)
+            { m_Time = _time; m_Count = _count; m_CycleCount = 1; m_RepeatInterval = 0.01f; m_Probability = 1f; }
+
+            public float time { get => m_Time; set => m_Time = value; }
+            public MinMaxCurve count { get => m_Count; set => m_Count = value; }
+            public short minCount { get => (short)(m_Count.mode == ParticleSystemCurveMode.TwoConstants ? m_Count.constantMin : m_Count.constant); set => m_Count = new MinMaxCurve(value, maxCount); }
+            public short maxCount { get => (short)m_Count.constantMax; set => m_Count = new MinMaxCurve(minCount, value); }
+            /// <summary>How many times it fires (0 = for the whole duration).</summary>
+            public int cycleCount { get => m_CycleCount; set => m_CycleCount = value; }
+            public float repeatInterval { get => m_RepeatInterval; set => m_RepeatInterval = value; }
+            public float probability { get => m_Probability; set => m_Probability = value; }
+        }
+
+        /// <summary>Values for Emit; only those set replace the system's settings. Position and velocity are in simulation space.</summary>
+        public struct EmitParams
+        {
+            private Vector3 m_Position, m_Velocity;
+            private float m_Lifetime, m_Size;
+            private Color32 m_Color;
+            internal bool hasPosition, hasVelocity, hasLifetime, hasSize, hasColor;
+
+            public Vector3 position { get => m_Position; set { m_Position = value; hasPosition = true; } }
+            public Vector3 velocity { get => m_Velocity; set { m_Velocity = value; hasVelocity = true; } }
+            public float startLifetime { get => m_Lifetime; set { m_Lifetime = value; hasLifetime = true; } }
+            public float startSize { get => m_Size; set { m_Size = value; hasSize = true; } }
+            public Color32 startColor { get => m_Color; set { m_Color = value; hasColor = true; } }
+            public bool applyShapeToPosition { get; set; }
+            public void ResetPosition() => hasPosition = false;
+            public void ResetVelocity() => hasVelocity = false;
+            public void ResetStartLifetime() => hasLifetime = false;
+            public void ResetStartSize() => hasSize = false;
+            public void ResetStartColor() => hasColor = false;
+        }
+
+        /// <summary>One live particle (position and velocity in the system's simulation space).</summary>
+        public struct Particle
+        {
+            internal float seed;
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
+            public float startLifetime { get; set; }
+            public float remainingLifetime { get; set; }
+            public float startSize { get; set; }
+            public Color32 startColor { get; set; }
+
+            private float Age => startLifetime > 0f ? Mathf.Clamp01(1f - remainingLifetime / startLifetime) : 1f;
+
+            public float GetCurrentSize(ParticleSystem system) =>
+                startSize * (system.m_SizeEnabled ? system.m_Size.Evaluate(Age, seed) : 1f);
+
+            public Color32 GetCurrentColor(ParticleSystem system) =>
+                system.m_ColorEnabled ? (Color32)((Color)startColor * system.m_Color.Evaluate(Age, seed)) : startColor;
+        }
+    }
+}
