@@ -113,6 +113,20 @@ namespace Example
                 .Where(g => g.name.StartsWith("Thunderbrand") || g.name.StartsWith("fx_") || g.name.Contains("Spark") || g.name.Contains("Arc"))
                 .GroupBy(g => g.name).OrderBy(g => g.Key);
             Out.WriteLine("effects: " + string.Join(", ", live.Select(g => g.Key + " x" + g.Count())));
+            StateLooks();
+            StateLeap();
+            StateGear();
+            StateShields();
+        }
+
+        /// <summary>The held mace's glow parts, emission map, arcs, particles and light.</summary>
+        void StateLooks()
+        {
+        }
+
+        /// <summary>The player's height and vertical speed.</summary>
+        void StateLeap()
+        {
         }
 
         static string Name(ItemDrop.ItemData item)
@@ -126,6 +140,16 @@ namespace Example
             foreach (FieldInfo f in typeof(HitData.DamageTypes).GetFields())
                 if (f.FieldType == typeof(float) && (float)f.GetValue(d) != 0f) parts.Add(f.Name.Substring(2) + " " + F((float)f.GetValue(d)));
             return string.Join(", ", parts);
+        }
+
+        /// <summary>Per worn item, how many of its materials carry the crack emission map; the skin; the aura.</summary>
+        void StateGear()
+        {
+        }
+
+        /// <summary>The worn shield's scale and position against the player.</summary>
+        void StateShields()
+        {
         }
 
         void Items()

@@ -21,14 +21,16 @@ namespace ValheimStandIn
         public static Character Tame { get; private set; }
         public static global::Player Player { get; private set; }
         public static GameObject Ground { get; private set; }
-        public static bool Running { get; private set; }
+        static bool running;
+        /// <summary>True from Start() to Stop() (false again if the engine was reset meanwhile).</summary>
+        public static bool Running { get { return running && Ground != null; } }
 
         /// <summary>Makes the world: the words, the ground, the prefab scene (ZNetScene), the item
         /// database (ObjectDB, whose Awake tells the mods the prefabs are there), the enemies and the
         /// tame creature.</summary>
         public static void Start()
         {
-            if (Running) Stop();
+            if (running) Stop();
             Content.Build();
             foreach (KeyValuePair<string, string> w in Content.Words) Localization.instance.AddWord(w.Key, w.Value);
             Word("$enemy_grunt", "Grunt");
@@ -60,11 +62,11 @@ namespace ValheimStandIn
             roots.Add(odb);
             odb.SetActive(true);
 
-            enemies.Add(Creature<Humanoid>("Grunt", "$enemy_grunt", new Vector3(0f, 0f, 2f), Character.Faction.ForestMonsters, 150f, new Color(0.4f, 0.5f, 0.3f), false));
-            enemies.Add(Creature<Humanoid>("Brute", "$enemy_brute", new Vector3(1.2f, 0f, 2.6f), Character.Faction.Undead, 300f, new Color(0.5f, 0.5f, 0.4f), false));
-            enemies.Add(Creature<Character>("Lurker", "$enemy_lurker", new Vector3(0f, 0f, 18f), Character.Faction.ForestMonsters, 100f, new Color(0.3f, 0.3f, 0.5f), false));
-            Tame = Creature<Character>("Goat", "$animal_goat", new Vector3(-2.5f, 0f, 1.5f), Character.Faction.AnimalsVeg, 80f, new Color(0.8f, 0.75f, 0.6f), true);
-            Running = true;
+            enemies.Add(Creature<Humanoid>("Grunt", "$enemy_grunt", new Vector3(0f, 0f, 2f), Character.Faction.ForestMonsters, 500f, new Color(0.4f, 0.5f, 0.3f), false));
+            enemies.Add(Creature<Humanoid>("Brute", "$enemy_brute", new Vector3(1.2f, 0f, 2.6f), Character.Faction.Undead, 800f, new Color(0.5f, 0.5f, 0.4f), false));
+            enemies.Add(Creature<Character>("Lurker", "$enemy_lurker", new Vector3(0f, 0f, 18f), Character.Faction.ForestMonsters, 300f, new Color(0.3f, 0.3f, 0.5f), false));
+            Tame = Creature<Character>("Goat", "$animal_goat", new Vector3(-2.5f, 0f, 1.5f), Character.Faction.AnimalsVeg, 200f, new Color(0.8f, 0.75f, 0.6f), true);
+            running = true;
         }
 
         /// <summary>Makes the local player at `pos`, facing +Z, and spawns it (Player.OnSpawned).</summary>
@@ -83,7 +85,7 @@ namespace ValheimStandIn
         /// parameters, joints for the equipment and a skinned body (m_bodyModel). Taken down by Stop().</summary>
         public static global::Player MakePlayer(string name, Vector3 pos)
         {
-            GameObject go = Body(name, pos, Quaternion.identity, 0.35f);
+            GameObject go = Body(name, pos, Quaternion.identity, 0.35f, 10f);
 
             // The model: an animator, a skeleton with the joints items hang on, and the skinned body.
             GameObject visual = new GameObject("Visual");
@@ -94,7 +96,10 @@ namespace ValheimStandIn
             Transform chest = Joint(hips, "Spine2", new Vector3(0f, 0.4f, 0f), 0f);
             Transform head = Joint(chest, "Head", new Vector3(0f, 0.3f, 0f), 0f);
             VisEquipment vis = go.AddComponent<VisEquipment>();
+            // The right hand holds its weapon tipped 60 degrees forward, as at the end of a swing, so a
+            // sledge's head comes down within two metres of the ground.
             vis.m_rightHand = Joint(chest, "RightHand_Attach", new Vector3(0.35f, -0.4f, 0.25f), 0f);
+            vis.m_rightHand.localRotation = Quaternion.Euler(60f, 0f, 0f);
             vis.m_leftHand = Joint(chest, "LeftHand_Attach", new Vector3(-0.35f, -0.4f, 0.25f), 0f);
             vis.m_backShield = Joint(chest, "BackShield_attach", new Vector3(0f, -0.2f, -0.3f), 180f);
             vis.m_backMelee = Joint(chest, "BackOneHanded_attach", new Vector3(0.15f, -0.1f, -0.3f), 180f);
@@ -129,7 +134,7 @@ namespace ValheimStandIn
             Tame = null;
             Player = null;
             Ground = null;
-            Running = false;
+            running = false;
         }
 
         /// <summary>An item prefab by name: the game's database (which holds the mods' items too),
@@ -150,14 +155,14 @@ namespace ValheimStandIn
 
         /// <summary>An inactive character body: rigidbody, capsule on the "character" layer, network
         /// view and animation sync.</summary>
-        static GameObject Body(string name, Vector3 pos, Quaternion rot, float radius)
+        static GameObject Body(string name, Vector3 pos, Quaternion rot, float radius, float mass)
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);
             go.layer = LayerMask.NameToLayer("character");
             go.transform.position = pos;
             go.transform.rotation = rot;
-            go.AddComponent<Rigidbody>();
+            go.AddComponent<Rigidbody>().mass = mass;
             CapsuleCollider cap = go.AddComponent<CapsuleCollider>();
             cap.center = new Vector3(0f, 0.9f, 0f);
             cap.radius = radius;
@@ -173,7 +178,7 @@ namespace ValheimStandIn
         {
             Vector3 look = SpawnPoint - pos;
             look.y = 0f;
-            GameObject go = Body(name, pos, look.sqrMagnitude > 0.01f ? Quaternion.LookRotation(look) : Quaternion.identity, 0.4f);
+            GameObject go = Body(name, pos, look.sqrMagnitude > 0.01f ? Quaternion.LookRotation(look) : Quaternion.identity, 0.4f, health / 40f);
             GameObject model = new GameObject("Visual");
             model.transform.SetParent(go.transform, false);
             model.AddComponent<MeshFilter>().sharedMesh = Art.Box(name + "_mesh", new Vector3(0f, 0.9f, 0f), new Vector3(0.7f, 1.8f, 0.5f));
