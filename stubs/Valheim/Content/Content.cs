@@ -97,6 +97,8 @@ namespace ValheimStandIn
             // club-skill weapon (head at the low end of a turned model; its secondary fires a projectile).
             Recipe(Weapon("MaceBone", "Bone Mace", false, One, Clubs, 0.5f, 0.2f, 0.08f, 6, BoneC, 30, 0, 0, "swing_mace", "mace_secondary", Look.None),
                    bench, 2, Req(bone, 10, 5), Req(wood, 2, 0));
+            // A mace only monsters carry (no recipe), named in lower case like the vanilla Iron Mace.
+            Weapon("MaceIron_Rusty", "iron mace", false, One, Clubs, 0.6f, 0.22f, 0.1f, 8, IronC, 40, 0, 0, "swing_mace", "mace_secondary", Look.None);
             Recipe(Weapon("MaceStormcaller", "Storm Mace", false, One, Clubs, 0.6f, 0.22f, 0.1f, 8, new Color(0.3f, 0.4f, 0.9f), 60, 0, 20, "swing_mace", "mace_secondary", Look.TwoParts),
                    forge, 4, Req(iron, 10, 5), Req(silver, 10, 5));
             ItemDrop rune = Weapon("RuneHammer", "Rune Hammer", false, One, Clubs, 0.5f, 0.18f, 0.1f, 4, new Color(0.3f, 0.6f, 0.5f), 70, 0, 0, "swing_mace", "rune_throw", Look.Flipped);
