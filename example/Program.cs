@@ -108,7 +108,8 @@ namespace Example
             foreach (Character e in World.Enemies.Concat(new[] { World.Tame }))
                 if (e != null) Out.WriteLine("  " + e.name + " at " + V(e.transform.position) + " health " + F(e.GetHealth()) + (e.IsDead() ? " dead" : ""));
             ThrownThunderbrand thrown = ThrowSystem.Active;
-            if (thrown != null) Out.WriteLine("thrown mace at " + V(thrown.transform.position));
+            if (thrown != null) Out.WriteLine("thrown mace at " + V(thrown.transform.position) + " state " + typeof(ThrownThunderbrand)
+                .GetField("state", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(thrown) + " in hand " + (Player.GetCurrentWeapon() == thrown.Item ? "yes" : "no"));
             var live = UnityEngine.Object.FindObjectsOfType<Transform>().Select(t => t.gameObject)
                 .Where(g => g.name.StartsWith("Thunderbrand") || g.name.StartsWith("fx_") || g.name.Contains("Spark") || g.name.Contains("Arc"))
                 .GroupBy(g => g.name).OrderBy(g => g.Key);
