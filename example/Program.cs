@@ -127,6 +127,11 @@ namespace Example
         /// <summary>The player's height and vertical speed.</summary>
         void StateLeap()
         {
+            Rigidbody body = Player.GetComponent<Rigidbody>();
+            LeapTrail trail = UnityEngine.Object.FindObjectsOfType<LeapTrail>()
+                .OrderBy(t => (t.transform.position - Player.transform.position).sqrMagnitude).FirstOrDefault();
+            Out.WriteLine("height " + F(Player.transform.position.y) + " vertical speed " + F(body != null ? body.velocity.y : 0f)
+                          + (trail != null ? " trail at " + V(trail.transform.position) : ""));
         }
 
         static string Name(ItemDrop.ItemData item)
