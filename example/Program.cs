@@ -145,6 +145,34 @@ namespace Example
         /// <summary>Per worn item, how many of its materials carry the crack emission map; the skin; the aura.</summary>
         void StateGear()
         {
+            VisEquipment vis = Player.GetComponent<VisEquipment>();
+            var t = HarmonyLib.Traverse.Create(vis);
+            foreach (string slot in new[] { "Left", "LeftBack", "Helmet", "Chest", "Leg", "Shoulder" })
+            {
+                int hash = t.Field("m_current" + slot + "ItemHash").GetValue<int>();
+                if (hash == 0) continue;
+                object inst = t.Field("m_" + char.ToLower(slot[0]) + slot.Substring(1) + "ItemInstance").GetValue()
+                              ?? t.Field("m_" + char.ToLower(slot[0]) + slot.Substring(1) + "ItemInstances").GetValue();
+                var gos = inst as GameObject != null ? new[] { (GameObject)inst } : ((IEnumerable<GameObject>)inst ?? new GameObject[0]).ToArray();
+                Material[] mats = gos.Where(g => g != null).SelectMany(g => g.GetComponentsInChildren<Renderer>(true))
+                    .Where(r => r is MeshRenderer || r is SkinnedMeshRenderer).SelectMany(r => r.sharedMaterials).ToArray();
+                Out.WriteLine("gear " + slot + " " + ObjectDB.instance.GetItemPrefab(hash).name + ": " + mats.Count(Cracked) + "/" + mats.Length + " materials cracked");
+            }
+            Material[] skin = vis.m_bodyModel.sharedMaterials;
+            Out.WriteLine("skin: " + skin.Count(Cracked) + "/" + skin.Length + " materials cracked, emission "
+                          + string.Join(" ", skin.Select(m => (m.IsKeywordEnabled("_EMISSION") ? "on " : "off ") + m.GetColor("_EmissionColor"))));
+            ThunderbrandAura aura = Player.GetComponentInChildren<ThunderbrandAura>();
+            Light light = aura != null ? aura.GetComponentInChildren<Light>() : null;
+            ParticleSystem sparks = aura != null ? aura.GetComponentInChildren<ParticleSystem>() : null;
+            Out.WriteLine("aura: " + (aura == null ? "off" : (sparks != null && !sparks.emission.enabled ? "fading" : "on")
+                          + ", arcs " + aura.transform.Cast<Transform>().Count(c => c.name == "Arc" && c.GetComponentInChildren<LineRenderer>().enabled)
+                          + ", sparks " + (sparks != null ? sparks.particleCount : 0) + ", light " + (light != null ? F(light.intensity) : "none")));
+        }
+
+        static bool Cracked(Material m)
+        {
+            Texture e = m != null && m.HasProperty("_EmissionMap") ? m.GetTexture("_EmissionMap") : null;
+            return e != null && e.name.EndsWith("_thunderbrand_crack");
         }
 
         /// <summary>The worn shield's scale and position against the player.</summary>
