@@ -150,6 +150,16 @@ namespace Example
         /// <summary>The worn shield's scale and position against the player.</summary>
         void StateShields()
         {
+            VisEquipment vis = Player.GetComponent<VisEquipment>();
+            foreach (string f in new[] { "m_leftItemInstance", "m_leftBackItemInstance" })
+            {
+                GameObject go = HarmonyLib.Traverse.Create(vis).Field(f).GetValue<GameObject>();
+                if (go == null) continue;
+                Transform t = Player.transform;
+                Vector3 d = go.transform.position - go.transform.parent.position;
+                Out.WriteLine("shield " + go.name + " scale " + F(go.transform.lossyScale.x) + " at " + V(go.transform.position - t.position)
+                              + " from its joint: back " + F(-Vector3.Dot(d, t.forward)) + " up " + F(Vector3.Dot(d, t.up)) + " right " + F(Vector3.Dot(d, t.right)));
+            }
         }
 
         void Items()
