@@ -45,6 +45,9 @@ namespace ValheimStandIn
             box.center = new Vector3(0f, -1f, 0f);
             box.size = new Vector3(400f, 2f, 400f);
             roots.Add(Ground);
+            GameObject cam = new GameObject("_GameCamera");
+            cam.AddComponent<GameCamera>();
+            roots.Add(cam);
 
             // Both made inactive and filled before they wake, as the scene would have them.
             GameObject zs = new GameObject("_NetScene");
