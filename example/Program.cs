@@ -18,11 +18,12 @@ namespace Example
         public TextWriter Out = System.Console.Out;
 
         /// <summary>Loads the plug-ins through the loader, starts the world and spawns the player.</summary>
-        public static Host Start(string dir)
+        public static Host Start(string dir, string netOut = null, string netIn = null)
         {
             Engine.Reset();
             string pluginPath = Path.Combine(AppContext.BaseDirectory, "MaceThunderbrand.dll");
             Chainloader.Start(dir, typeof(Jotunn.Main).Assembly, Assembly.LoadFrom(pluginPath));
+            Recording.Start(netOut, netIn);
             World.Start();
             Host host = new Host { Player = World.SpawnPlayer(World.SpawnPoint) };
             Engine.Frame();
@@ -170,13 +171,15 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            string dir = ".", script = null;
+            string dir = ".", script = null, netOut = null, netIn = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--dir") dir = args[++i];
+                else if (args[i] == "--net-out") netOut = args[++i];
+                else if (args[i] == "--net-in") netIn = args[++i];
                 else script = args[i];
             }
-            Host host = Host.Start(dir);
+            Host host = Host.Start(dir, netOut, netIn);
             using (TextReader reader = script != null ? new StreamReader(script) : System.Console.In) host.Run(reader);
             return 0;
         }
