@@ -16,16 +16,18 @@ namespace ValheimStandIn
         static string lastPos;
         static readonly List<string[]> lines = new List<string[]>();
         static int next;
+        static float start;
         static long remotePeer, originalPeer = -1;
         static string remoteName;
         /// <summary>The played-back peer's player (made once the local player is there).</summary>
         public static Player Remote { get; private set; }
 
         /// <summary>Stops any recording or playback, then starts recording to netOut and/or playing netIn (either
-        /// may be null). Call before World.Start: a playing run takes a peer id other than the recorded one.</summary>
+        /// may be null; times count from here). Call before World.Start: a playing run takes a peer id other than the recorded one.</summary>
         public static void Start(string netOut, string netIn)
         {
             Stop();
+            start = Time.time;
             if (netIn != null)
             {
                 foreach (string l in File.ReadAllLines(netIn))
@@ -68,7 +70,7 @@ namespace ValheimStandIn
 
         static void Write(string kind, params string[] fields)
         {
-            writer.WriteLine(N(Time.time) + "\t" + kind + "\t" + string.Join("\t", fields));
+            writer.WriteLine(N(Time.time - start) + "\t" + kind + "\t" + string.Join("\t", fields));
         }
 
         static void OnRpc(long target, string method, object[] args)
@@ -136,7 +138,7 @@ namespace ValheimStandIn
 
         static Vector3 Vec(string s) { float[] f = Floats(s); return new Vector3(f[0], f[1], f[2]); }
 
-        // Each frame before Update: every line whose time has come.
+        // Each frame before Update: every line whose time (from the start of the playback) has come.
         static void Play()
         {
             if (Remote == null)
@@ -149,7 +151,7 @@ namespace ValheimStandIn
                 Remote.GetComponent<ZNetView>().GetZDO().SetOwner(remotePeer);
                 Remote.GetComponent<Rigidbody>().isKinematic = true;
             }
-            while (next < lines.Count && float.Parse(lines[next][0], CultureInfo.InvariantCulture) <= Time.time + 1e-4f)
+            while (next < lines.Count && float.Parse(lines[next][0], CultureInfo.InvariantCulture) <= Time.time - start + 1e-4f)
             {
                 string[] l = lines[next++];
                 if (l[1] == "pos")
