@@ -122,6 +122,30 @@ namespace Example
         /// <summary>The held mace's glow parts, emission map, arcs, particles and light.</summary>
         void StateLooks()
         {
+            Transform hand = Player.GetComponent<VisEquipment>().m_rightHand;
+            ThunderbrandHead head = hand != null ? hand.GetComponentInChildren<ThunderbrandHead>() : null;
+            if (head == null) { Out.WriteLine("looks: no Thunderbrand mace in hand"); return; }
+            foreach (MeshFilter mf in head.GetComponentsInChildren<MeshFilter>())
+            {
+                if (mf.name != "ThunderbrandHeadGlow") continue;
+                Mesh m = mf.sharedMesh, handle = mf.transform.parent.GetComponent<MeshFilter>().sharedMesh;
+                Out.WriteLine("  glow " + m.name + ": head triangles " + m.triangles.Length / 3 + ", handle triangles " + handle.triangles.Length / 3);
+                Material[] mats = mf.GetComponent<MeshRenderer>().sharedMaterials;
+                for (int i = 0; i < mats.Length; i++)
+                {
+                    Texture2D map = mats[i].GetTexture("_EmissionMap") as Texture2D;
+                    if (map == null) { Out.WriteLine("    material " + i + ": even tint " + mats[i].GetColor("_EmissionColor")); continue; }
+                    UvPaint.Rasterize(m, i, map.width, map.height, out bool[] inHead, out _, out _, out _, out _);
+                    Color32[] px = map.GetPixels32();
+                    int lit = 0, outside = 0;
+                    for (int p = 0; p < px.Length; p++)
+                        if (px[p].r + px[p].g + px[p].b > 0) { lit++; if (!inHead[p]) outside++; }
+                    Out.WriteLine("    material " + i + ": emission map " + map.width + "x" + map.height + ", lit " + lit + " (outside the head UVs " + outside + ")");
+                }
+            }
+            int arcs = head.GetComponentsInChildren<LineRenderer>().Count(l => l.enabled && l.name == "Core");
+            Out.WriteLine("  arcs shown " + arcs + ", particles " + string.Join(", ", head.GetComponentsInChildren<ParticleSystem>().Select(p => p.name + " " + p.particleCount))
+                          + ", light " + (head.GetComponentInChildren<Light>() is Light l ? F(l.intensity) : "none"));
         }
 
         /// <summary>The player's height and vertical speed.</summary>

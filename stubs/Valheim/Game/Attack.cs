@@ -67,7 +67,11 @@ public class Attack
             m_triggered = true;
             OnAttackTrigger();
         }
-        return m_time < Mathf.Max(m_duration, m_triggerTime);
+        // The swing's animation: the weapon hand turns from raised behind to low in front, then back.
+        float end = Mathf.Max(m_duration, m_triggerTime);
+        Transform hand = m_character != null && m_character.GetComponent<VisEquipment>() != null ? m_character.GetComponent<VisEquipment>().m_rightHand : null;
+        if (hand != null) hand.localRotation = m_time < end ? Quaternion.Euler(Mathf.Lerp(-80f, 100f, Mathf.SmoothStep(0f, 1f, m_time / end)), 0f, 0f) : Quaternion.identity;
+        return m_time < end;
     }
 
     // The melee hit: the trigger effect and the object spawned on trigger are made, and every enemy
