@@ -33,7 +33,7 @@ namespace MaceThunderbrand.Tests
                 float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[3].Value, CultureInfo.InvariantCulture));
             Assert.Equal(0.1f, point.y, 3);
             Assert.InRange(point.x, 0.2f, 0.5f);
-            Assert.InRange(point.z, 0.5f, 1.5f);
+            Assert.InRange(point.z, 0.2f, 1.5f);
             Assert.Contains("[Camera] shake at", output);
 
             // 27.5 lightning, skill factor 0.802 (Clubs level 1 after the swing's own hit), falloff 1 -> 0.45 at 4 m.

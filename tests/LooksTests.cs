@@ -64,7 +64,7 @@ namespace MaceThunderbrand.Tests
             Assert.Null(handle.GetComponent<MeshRenderer>().sharedMaterials[1].GetTexture("_EmissionMap"));
 
             // A non-readable model splits exactly as the same model readable does.
-            Material[] plain = { Art.Material("a", Color.gray), Art.Material("b", Color.white) };
+            Material[] plain = { Art.Material("a", new Color(0.5f, 0.5f, 0.5f)), Art.Material("b", Color.white) };
             MethodInfo glowHead = typeof(Plugin).GetMethod("GlowHeadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
             Mesh[] heads = new Mesh[2];
             for (int k = 0; k < 2; k++)
@@ -83,7 +83,7 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void MaceShapeFindsTheWideEndAndWhereTheHeadBegins()
         {
-            Material[] mats = { Art.Material("a", Color.gray), Art.Material("b", Color.white) };
+            Material[] mats = { Art.Material("a", new Color(0.5f, 0.5f, 0.5f)), Art.Material("b", Color.white) };
             Transform up = Attach(Weapon(true), mats), down = Attach(Weapon(true), mats, true);
             Transform plain = Attach(Art.Cylinder("rod", Vector3.zero, Quaternion.identity, 0.03f, 1f, 8, 25), mats);
             MaceShape a = MaceShape.Read(up, 0.55f), b = MaceShape.Read(down, 0.55f), c = MaceShape.Read(plain, 0.4f);
@@ -187,7 +187,7 @@ namespace MaceThunderbrand.Tests
             Mesh m = new Mesh { name = "rb" };
             m.vertices = new[] { new Vector3(0f, 0f, 0f), new Vector3(1.5f, -2f, 3.25f), new Vector3(0f, 1f, 0f), new Vector3(1f, 1f, 0f) };
             m.uv = new[] { new Vector2(0f, 0f), new Vector2(0.25f, 0.5f), new Vector2(1f, 0.125f), new Vector2(0.3333f, 1f) };
-            m.colors = new[] { Color.red, new Color(0.2f, 0.4f, 0.6f, 0.8f), Color.white, Color.clear };
+            m.colors = new[] { new Color(1f, 0f, 0f), new Color(0.2f, 0.4f, 0.6f, 0.8f), Color.white, Color.clear };
             m.subMeshCount = 2;
             m.SetTriangles(new[] { 0, 1, 2 }, 0);
             m.SetTriangles(new[] { 1, 3, 2 }, 1);
