@@ -77,8 +77,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigFile(string path, bool saveOnInit) : this(path, saveOnInit, null) { }
-
         public ConfigFile(string path, bool saveOnInit, BepInPlugin owner)
         {
             ConfigFilePath = path;
@@ -199,11 +197,6 @@ namespace BepInEx.Configuration
         {
             if (MainKey == KeyCode.None || !Input.GetKeyDown(MainKey)) return false;
             return Modifiers.All(Input.GetKey);
-        }
-
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
         }
 
         public string Serialize()

@@ -48,7 +48,6 @@ namespace Jotunn.Configs
 {
     public class ItemConfig
     {
-        public string Name { get; set; }
     }
 }
 

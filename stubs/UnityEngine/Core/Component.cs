@@ -17,19 +17,12 @@ namespace UnityEngine
 
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;
-        public string tag { get => m_go?.tag; set => m_go.tag = value; }
-        public bool CompareTag(string t) => m_go != null && m_go.CompareTag(t);
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_go.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -42,7 +35,6 @@ namespace UnityEngine
             get => m_Enabled;
             set { if (m_Enabled == value) return; m_Enabled = value; if (m_go is not null && !m_dying) Lifecycle.Refresh(this); }
         }
-        public bool isActiveAndEnabled => m_enabledMsg && !m_destroyed;
     }
 
     public class MonoBehaviour : Behaviour
@@ -57,10 +49,6 @@ namespace UnityEngine
             }
             return Coroutine.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) => routine?.Finish();
-        public void StopCoroutine(IEnumerator routine) => Coroutine.Stop(this, routine);
-        public void StopAllCoroutines() => Coroutine.Stop(this, null);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object

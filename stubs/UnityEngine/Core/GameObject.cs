@@ -19,16 +19,10 @@ namespace UnityEngine
             m_transform = new Transform { m_go = this };
             m_components.Add(m_transform);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public Scene scene => m_transform.root.m_go.m_scene;
 
         public bool activeSelf => m_active;
@@ -65,27 +59,12 @@ namespace UnityEngine
             foreach (Component c in m_components) if (!c.m_destroyed && c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>()
-        {
-            var r = new List<T>();
-            foreach (Component c in m_components) if (!c.m_destroyed && c is T t) r.Add(t);
-            return r.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
             Walk(this, includeInactive || activeInHierarchy, includeInactive, r, true);
             return r.Count > 0 ? r[0] : default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var r = new List<T>();
@@ -113,25 +92,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T GetComponentInParent<T>(bool includeInactive) => GetComponentInParent<T>();
-
-        /// An active GameObject by name, or by a path "root/child/...".
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string path = name.TrimStart('/');
-            int slash = path.IndexOf('/');
-            string first = slash < 0 ? path : path.Substring(0, slash);
-            foreach (GameObject g in Live<GameObject>())
-            {
-                if (!g.activeInHierarchy || g.m_name != first) continue;
-                if (slash < 0) { if (name[0] != '/' || g.m_transform.m_parent is null) return g; continue; }
-                if (g.m_transform.m_parent is not null) continue;
-                Transform t = g.m_transform.Find(path.Substring(slash + 1));
-                if (t is not null && t.m_go.activeInHierarchy) return t.m_go;
-            }
-            return null;
-        }
     }
 }
 
@@ -143,14 +103,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name) { m_name = name; }
         public string name => m_name;
         public bool IsValid() => m_name != null;
-        public bool isLoaded => m_name != null;
-        public GameObject[] GetRootGameObjects()
-        {
-            var r = new List<GameObject>();
-            foreach (GameObject g in Object.Live<GameObject>())
-                if (g.transform.m_parent is null && g.m_scene.m_name == m_name) r.Add(g);
-            return r.ToArray();
-        }
         public bool Equals(Scene other) => m_name == other.m_name;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_name?.GetHashCode() ?? 0;

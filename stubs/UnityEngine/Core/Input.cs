@@ -11,8 +11,6 @@ namespace UnityEngine
 
         /// Stand-in only: the key goes down during the next frame and is held for that frame only.
         public static void Press(KeyCode key) => s_press.Add(key);
-        /// Stand-in only: holds the key from the next frame on (true) or releases it (false).
-        public static void Hold(KeyCode key, bool held) { if (held) s_holds.Add(key); else s_holds.Remove(key); }
 
         internal static void BeginFrame()
         {
@@ -31,35 +29,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKeyDown(string name) => GetKeyDown(Key(name));
-        public static bool GetKey(string name) => GetKey(Key(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Key(name));
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-
-        // The engine's key names: "a", "1", "space", "left shift", "up", "[1]", "mouse 0", "f1"...
-        static KeyCode Key(string name)
-        {
-            string n = (name ?? "").Trim().ToLowerInvariant();
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
-            if (n.Length == 3 && n[0] == '[' && n[2] == ']' && n[1] >= '0' && n[1] <= '9') return KeyCode.Keypad0 + (n[1] - '0');
-            if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int b)) return KeyCode.Mouse0 + b;
-            switch (n)
-            {
-                case "up": return KeyCode.UpArrow;
-                case "down": return KeyCode.DownArrow;
-                case "left": return KeyCode.LeftArrow;
-                case "right": return KeyCode.RightArrow;
-                case "enter": return KeyCode.Return;
-                case "esc": return KeyCode.Escape;
-            }
-            if (Enum.TryParse(n.Replace(" ", "").Replace("ctrl", "control"), true, out KeyCode k) && !int.TryParse(n, out _)) return k;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
     }
 
     public enum KeyCode

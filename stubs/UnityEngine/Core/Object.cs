@@ -40,7 +40,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o is not null && !o.m_destroyed;
 
         /// Every live (not destroyed) object of type T, prefabs and inactive ones included, in creation order.
         internal static IEnumerable<T> Live<T>() where T : Object
@@ -84,7 +83,6 @@ namespace UnityEngine
             s_pending.Add(new KeyValuePair<Object, double>(obj, Time.s_time + Math.Max(0f, t)));
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         internal static void DestroyNow(Object o)
         {
@@ -132,16 +130,8 @@ namespace UnityEngine
             if (go.transform.m_parent is not null) { Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects or components on root GameObjects."); return; }
             go.m_scene = new SceneManagement.Scene("DontDestroyOnLoad");
         }
-
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, false, default, default);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, false, default, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, false, false, default, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)Cloner.Instantiate(original, parent, worldPositionStays, false, default, default);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)Cloner.Instantiate(original, null, false, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Cloner.Instantiate(original, parent, false, true, position, rotation);
 
         static bool InScene(Object o, bool includeInactive) => o switch
         {
@@ -155,11 +145,6 @@ namespace UnityEngine
             var r = new List<T>();
             foreach (T o in Live<T>()) if (InScene(o, includeInactive)) r.Add(o);
             return r.ToArray();
-        }
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (T o in Live<T>()) if (InScene(o, false)) return o;
-            return null;
         }
     }
 }

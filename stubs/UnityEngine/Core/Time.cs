@@ -9,19 +9,10 @@ namespace UnityEngine
 
         /// Inside a fixed step these give the fixed clock, as in the engine.
         public static float time => (float)(s_inFixed ? s_fixedTime : s_time);
-        public static double timeAsDouble => s_inFixed ? s_fixedTime : s_time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)s_fixedTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float unscaledTime => (float)s_unscaledTime;
-        public static float unscaledDeltaTime => s_unscaledDelta;
-        /// Simulated too (frames run faster than the wall clock).
-        public static float realtimeSinceStartup => (float)s_unscaledTime;
-        public static float timeSinceLevelLoad => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static bool inFixedTimeStep => s_inFixed;
 
         internal static void Advance(float dt)
         {

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform m_parent;
@@ -17,7 +15,6 @@ namespace UnityEngine
         internal Transform() { }
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, m_parent) || m_destroyed) return;
@@ -49,7 +46,6 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t.m_parent is not null) t = t.m_parent; return t; } }
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
-        public int GetSiblingIndex() => m_parent is null ? 0 : m_parent.m_children.IndexOf(this);
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t is not null; t = t.m_parent) if (ReferenceEquals(t, p)) return true;
@@ -75,7 +71,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_lp; set => m_lp = value; }
         public Quaternion localRotation { get => m_lr; set => m_lr = value; }
         public Vector3 localScale { get => m_ls; set => m_ls = value; }
-        public Vector3 localEulerAngles { get => m_lr.eulerAngles; set => m_lr = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -87,8 +82,6 @@ namespace UnityEngine
             get => m_parent is null ? m_lr : m_parent.rotation * m_lr;
             set => m_lr = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 lossyScale
         {
@@ -119,7 +112,6 @@ namespace UnityEngine
             p = m_lr * Vector3.Scale(p, m_ls) + m_lp;
             return m_parent is null ? p : m_parent.TransformPoint(p);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (m_parent is not null) p = m_parent.InverseTransformPoint(p);
@@ -135,38 +127,6 @@ namespace UnityEngine
             if (m_parent is not null) v = m_parent.InverseTransformVector(v);
             return InvScale(Quaternion.Inverse(m_lr) * v, m_ls);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) { if (target is not null) LookAt(target.position, Vector3.up); }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) m_lr = m_lr * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) m_lr = m_lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-            => position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
     }
 }

@@ -24,8 +24,6 @@ namespace UnityEngine
             set => m_AlphaKeys = Sorted(value ?? new GradientAlphaKey[0], k => k.time);
         }
 
-        public GradientMode mode { get => m_Mode; set => m_Mode = value; }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = colorKeys;

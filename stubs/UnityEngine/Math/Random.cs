@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         static System.Random s_rng = new System.Random(Environment.TickCount);
 
-        public static void InitState(int seed) { s_rng = new System.Random(seed); }
-
         public static float value => (float)s_rng.NextDouble();
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
@@ -38,8 +36,6 @@ namespace UnityEngine
                 return new Vector2(r * (float)Math.Cos(phi), r * (float)Math.Sin(phi));
             }
         }
-
-
 
     }
 }

@@ -3,8 +3,6 @@ namespace UnityEngine
 {
     public struct LayerMask
     {
-        private int m_Mask;
-
         private static readonly string[] names = new string[32]
         {
             "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
@@ -12,17 +10,6 @@ namespace UnityEngine
             "piece_nonsolid", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle", "blocker", "Default_small",
             "smoke", "WaterVolume", "weapon", "camera", null, null, null, null
         };
-
-        public int value { get { return m_Mask; } set { m_Mask = value; } }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-
-        public static implicit operator LayerMask(int intVal) { LayerMask m; m.m_Mask = intVal; return m; }
-
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        }
 
         public static int NameToLayer(string layerName)
         {

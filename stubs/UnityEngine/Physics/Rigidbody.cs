@@ -16,33 +16,11 @@ namespace UnityEngine
         internal bool m_Grounded;
 
         public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; } }
-        public Vector3 angularVelocity { get { return m_AngularVelocity; } set { m_AngularVelocity = value; } }
         public bool useGravity { get { return m_UseGravity; } set { m_UseGravity = value; } }
         public bool isKinematic { get { return m_IsKinematic; } set { m_IsKinematic = value; } }
         public float mass { get { return m_Mass; } set { m_Mass = value; } }
 
-        /// <summary>The body's world position (its transform's); setting it teleports the body.</summary>
-        public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-
         /// <summary>Stand-in only: true when the last physics step left the body resting on a collider below it.</summary>
         public bool grounded { get { return m_Grounded; } }
-
-        public void AddForce(Vector3 force) { AddForce(force, ForceMode.Force); }
-
-        /// <summary>Applied at the next physics step, as in the engine (mass divides Force and Impulse).</summary>
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            float m = m_Mass > 1e-7f ? m_Mass : 1e-7f;
-            switch (mode)
-            {
-                case ForceMode.Force: m_Accel += force / m; break;
-                case ForceMode.Acceleration: m_Accel += force; break;
-                case ForceMode.Impulse: m_DeltaV += force / m; break;
-                default: m_DeltaV += force; break;
-            }
-        }
-
-        /// <summary>Moves the body to the position at the next physics step.</summary>
-        public void MovePosition(Vector3 position) { m_HasMove = true; m_MoveTo = position; }
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         internal byte[] data;
 
-        public GraphicsBuffer(Target target, int count, int stride) : this(target, count, stride, new byte[count * stride]) { }
-
         internal GraphicsBuffer(Target target, int count, int stride, byte[] bytes)
         {
             this.target = target; this.count = count; this.stride = stride;
@@ -31,7 +29,6 @@ namespace UnityEngine
         public int count { get; }
         public int stride { get; }
         public bool IsValid() => data != null;
-        public void Release() => data = null;
         public void Dispose() => data = null;
     }
 
@@ -59,11 +56,7 @@ namespace UnityEngine.Rendering
     {
         private readonly byte[] bytes;
         internal AsyncGPUReadbackRequest(byte[] bytes) { this.bytes = bytes; }
-
-        public bool done => true;
         public bool hasError => bytes == null;
-        public int layerCount => bytes == null ? 0 : 1;
-        public int layerDataSize => bytes == null ? 0 : bytes.Length;
         public void Update() { }
         public void WaitForCompletion() { }
 
@@ -78,23 +71,15 @@ namespace UnityEngine.Rendering
 namespace Unity.Collections
 {
     public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
-    public enum NativeArrayOptions { UninitializedMemory = 0, ClearMemory = 1 }
 
     /// <summary>A fixed-length array (here over a managed array); unusable after Dispose.</summary>
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         private T[] items;
-
-        public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory) { items = new T[length]; }
         public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
 
         private T[] A => items ?? throw new ObjectDisposedException("The NativeArray has been deallocated, it is not allowed to access it");
-        public bool IsCreated => items != null;
-        public int Length => A.Length;
-        public T this[int index] { get => A[index]; set => A[index] = value; }
         public T[] ToArray() => (T[])A.Clone();
-        public void CopyTo(T[] array) => Array.Copy(A, array, A.Length);
-        public void CopyFrom(T[] array) => Array.Copy(array, A, A.Length);
         public void Dispose() => items = null;
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)A).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -18,8 +18,6 @@ namespace UnityEngine
         public Color color { get => m_Color; set => m_Color = value; }
         public float intensity { get => m_Intensity; set => m_Intensity = value; }
         public float range { get => m_Range; set => m_Range = value; }
-        public float spotAngle { get => m_SpotAngle; set => m_SpotAngle = value; }
-        public float bounceIntensity { get => m_BounceIntensity; set => m_BounceIntensity = value; }
         public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
     }
 
@@ -36,9 +34,6 @@ namespace UnityEngine
 
         public string name { get => m_Name; set => m_Name = value; }
         public AnimatorControllerParameterType type { get => m_Type; set => m_Type = value; }
-        public float defaultFloat { get => m_DefaultFloat; set => m_DefaultFloat = value; }
-        public int defaultInt { get => m_DefaultInt; set => m_DefaultInt = value; }
-        public bool defaultBool { get => m_DefaultBool; set => m_DefaultBool = value; }
     }
 
     /// <summary>Keeps its parameter list (settable here, stand-in only) and the values set on it; a trigger stays set until reset.</summary>
@@ -54,28 +49,6 @@ namespace UnityEngine
             set => m_Parameters = value == null ? new AnimatorControllerParameter[0] : (AnimatorControllerParameter[])value.Clone();
         }
 
-        public int parameterCount => m_Parameters.Length;
-        public float speed { get => m_Speed; set => m_Speed = value; }
-
         public void SetTrigger(string name) => m_Values[name] = 1f;
-        public void ResetTrigger(string name) => m_Values[name] = 0f;
-        public void SetBool(string name, bool value) => m_Values[name] = value ? 1f : 0f;
-        public bool GetBool(string name) => Get(name) != 0f;
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public float GetFloat(string name) => Get(name);
-        public void SetInteger(string name, int value) => m_Values[name] = value;
-        public int GetInteger(string name) => (int)Get(name);
-
-        private float Get(string name)
-        {
-            if (m_Values.TryGetValue(name, out float v)) return v;
-            foreach (AnimatorControllerParameter p in m_Parameters)
-            {
-                if (p == null || p.name != name) continue;
-                return p.type == AnimatorControllerParameterType.Float ? p.defaultFloat
-                    : p.type == AnimatorControllerParameterType.Int ? p.defaultInt : p.defaultBool ? 1f : 0f;
-            }
-            return 0f;
-        }
     }
 }

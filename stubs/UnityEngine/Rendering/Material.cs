@@ -26,9 +26,6 @@ namespace UnityEngine
             if (!Made.TryGetValue(name, out Shader s) || s == null) Made[name] = s = new Shader(name, props);
             return s;
         }
-
-        public bool isSupported => true;
-        public int renderQueue => name == "Standard" ? 2000 : 3000;
         public int GetPropertyCount() => properties.Length;
         public string GetPropertyName(int propertyIndex) => properties[propertyIndex];
         public int FindPropertyIndex(string propertyName) => Array.IndexOf(properties, propertyName);
@@ -60,14 +57,7 @@ namespace UnityEngine
         }
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-
-        public int renderQueue
-        {
-            get => m_RenderQueue >= 0 ? m_RenderQueue : m_Shader != null ? m_Shader.renderQueue : 2000;
-            set => m_RenderQueue = value;
-        }
 
         public bool HasProperty(string name) => m_Shader != null && m_Shader.FindPropertyIndex(name) >= 0;
 
@@ -76,20 +66,10 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_Colors[name] = value;
         public Color GetColor(string name) =>
             m_Colors.TryGetValue(name, out Color c) ? c : name == "_Color" ? Color.white : name == "_EmissionColor" ? Color.black : default;
-        public void SetFloat(string name, float value) => m_Floats[name] = value;
-        public float GetFloat(string name) => m_Floats.TryGetValue(name, out float f) ? f : name == "_Glossiness" ? 0.5f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-
-        public string[] shaderKeywords
-        {
-            get => m_Keywords.ToArray();
-            set => m_Keywords = value == null ? new List<string>() : new List<string>(value);
-        }
 
         public void CopyPropertiesFromMaterial(Material mat)
         {

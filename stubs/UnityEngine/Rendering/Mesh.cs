@@ -39,7 +39,6 @@ namespace UnityEngine
 
         public bool isReadable => m_Readable;
         public int vertexCount => m_Readable ? m_Vertices.Length : m_Gpu.vertexCount;
-        public int vertexBufferCount => 1;
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
 
         public IndexFormat indexFormat
@@ -84,12 +83,6 @@ namespace UnityEngine
         public Vector2[] uv2 { get => Read(m_UV2, "uv2"); set => Write(ref m_UV2, value, "uv2"); }
         public Color[] colors { get => Read(m_Colors, "colors"); set => Write(ref m_Colors, value, "colors"); }
 
-        public Color32[] colors32
-        {
-            get => Array.ConvertAll(colors, c => (Color32)c);
-            set => colors = value == null ? null : Array.ConvertAll(value, c => (Color)c);
-        }
-
         /// <summary>All submeshes' triangles, one after another; setting it leaves one submesh.</summary>
         public int[] triangles
         {
@@ -116,8 +109,6 @@ namespace UnityEngine
             if (submesh < 0 || submesh >= m_Subs.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range.");
             return (int[])m_Subs[submesh].Clone();
         }
-
-        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
             => SetTriangles(triangles == null ? null : triangles.ToArray(), submesh, calculateBounds, baseVertex);
@@ -206,9 +197,6 @@ namespace UnityEngine
             if (index < 0 || index >= s.Length) throw new IndexOutOfRangeException("Specified sub mesh is out of range.");
             return s[index];
         }
-
-        public uint GetIndexStart(int submesh) => (uint)GetSubMesh(submesh).indexStart;
-        public uint GetIndexCount(int submesh) => (uint)GetSubMesh(submesh).indexCount;
 
         /// <summary>A new buffer handle over the vertex bytes of the stream (dispose it when done).</summary>
         public GraphicsBuffer GetVertexBuffer(int index)

@@ -49,15 +49,8 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
-        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
-        public NoiseModule noise => new NoiseModule(this);
 
         public int particleCount => m_Live.Count;
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && m_Emitting;
-        public bool isStopped => !m_Playing;
-        public bool isPaused => false;
-        public float time { get => m_Time; set => m_Time = value; }
 
         internal override void OnAdded()
         {
@@ -69,9 +62,6 @@ namespace UnityEngine
 
         public void Play() => Play(true);
         public void Play(bool withChildren) { foreach (ParticleSystem s in Family(withChildren)) s.PlayOne(); }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem s in Family(withChildren))
@@ -82,36 +72,8 @@ namespace UnityEngine
             }
         }
 
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren)
-        {
-            foreach (ParticleSystem s in Family(withChildren))
-            {
-                s.m_Live.Clear();
-                if (!s.m_Emitting) s.m_Playing = false;
-            }
-        }
-
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (ParticleSystem s in Family(withChildren)) if (s.m_Playing || s.m_Live.Count > 0) return true;
-            return false;
-        }
-
-        /// <summary>Adds count particles now, placed and launched by the shape and main settings.</summary>
-        public void Emit(int count) { for (int i = 0; i < count; i++) EmitOne(default); }
-
         /// <summary>Adds count particles now; the values set in emitParams replace the settings'.</summary>
         public void Emit(EmitParams emitParams, int count) { for (int i = 0; i < count; i++) EmitOne(emitParams); }
-
-        /// <summary>Copies the live particles into the array; returns how many were copied.</summary>
-        public int GetParticles(Particle[] particles)
-        {
-            int n = Math.Min(particles.Length, m_Live.Count);
-            m_Live.CopyTo(0, particles, 0, n);
-            return n;
-        }
 
         private IEnumerable<ParticleSystem> Family(bool withChildren) =>
             withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
@@ -304,9 +266,6 @@ namespace UnityEngine
         public float lengthScale { get => m_LengthScale; set => m_LengthScale = value; }
         public float velocityScale { get => m_VelocityScale; set => m_VelocityScale = value; }
         public float cameraVelocityScale { get => m_CameraVelocityScale; set => m_CameraVelocityScale = value; }
-        public float minParticleSize { get => m_MinParticleSize; set => m_MinParticleSize = value; }
-        public float maxParticleSize { get => m_MaxParticleSize; set => m_MaxParticleSize = value; }
-        public Mesh mesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }

@@ -11,17 +11,12 @@ namespace UnityEngine
             internal MainModule(ParticleSystem s) { this.s = s; }
             public float duration { get => s.m_Duration; set => s.m_Duration = value; }
             public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
-            public bool prewarm { get => s.m_Prewarm; set => s.m_Prewarm = value; }
             public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
-            public MinMaxCurve startDelay { get => s.m_StartDelay; set => s.m_StartDelay = value; }
             public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
             public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
             public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
-            public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
             public MinMaxCurve gravityModifier { get => s.m_GravityModifier; set => s.m_GravityModifier = value; }
-            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.m_SimulationSpace; set => s.m_SimulationSpace = value; }
-            public float simulationSpeed { get => s.m_SimulationSpeed; set => s.m_SimulationSpeed = value; }
             public ParticleSystemScalingMode scalingMode { get => s.m_ScalingMode; set => s.m_ScalingMode = value; }
             public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = Math.Max(0, value); }
         }
@@ -33,7 +28,6 @@ namespace UnityEngine
             public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => s.m_RateOverDistance; set => s.m_RateOverDistance = value; }
-            public int burstCount => s.m_Bursts.Length;
             public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts == null ? 0 : bursts.Length);
             public void SetBursts(Burst[] bursts, int size)
             {
@@ -41,14 +35,6 @@ namespace UnityEngine
                 if (size > 0) Array.Copy(bursts, s.m_Bursts, size);
                 Array.Resize(ref s.m_BurstsFired, size);
             }
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, s.m_Bursts.Length);
-                Array.Copy(s.m_Bursts, bursts, n);
-                return n;
-            }
-            public Burst GetBurst(int index) => s.m_Bursts[index];
-            public void SetBurst(int index, Burst burst) => s.m_Bursts[index] = burst;
         }
 
         public struct ShapeModule
@@ -60,7 +46,6 @@ namespace UnityEngine
             public float angle { get => s.m_Angle; set => s.m_Angle = value; }
             public float radius { get => s.m_Radius; set => s.m_Radius = value; }
             public float arc { get => s.m_Arc; set => s.m_Arc = value; }
-            public Vector3 position { get => s.m_ShapePosition; set => s.m_ShapePosition = value; }
             public Vector3 rotation { get => s.m_ShapeRotation; set => s.m_ShapeRotation = value; }
             public Vector3 scale { get => s.m_ShapeScale; set => s.m_ShapeScale = value; }
         }
@@ -84,22 +69,7 @@ namespace UnityEngine
         public struct VelocityOverLifetimeModule
         {
             private readonly ParticleSystem s;
-            internal VelocityOverLifetimeModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_VelocityEnabled; set => s.m_VelocityEnabled = value; }
             public MinMaxCurve x { get => s.m_VelX; set => s.m_VelX = value; }
-            public MinMaxCurve y { get => s.m_VelY; set => s.m_VelY = value; }
-            public MinMaxCurve z { get => s.m_VelZ; set => s.m_VelZ = value; }
-            public ParticleSystemSimulationSpace space { get => s.m_VelSpace; set => s.m_VelSpace = value; }
-        }
-
-        /// <summary>Noise settings are kept; the simulation does not apply them.</summary>
-        public struct NoiseModule
-        {
-            private readonly ParticleSystem s;
-            internal NoiseModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.m_NoiseEnabled; set => s.m_NoiseEnabled = value; }
-            public MinMaxCurve strength { get => s.m_NoiseStrength; set => s.m_NoiseStrength = value; }
-            public float frequency { get => s.m_NoiseFrequency; set => s.m_NoiseFrequency = value; }
         }
 
         [Serializable]
@@ -113,19 +83,11 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this()
             { m_Mode = ParticleSystemCurveMode.Curve; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-            { m_Mode = ParticleSystemCurveMode.TwoCurves; m_CurveMultiplier = multiplier; m_CurveMin = min; m_CurveMax = max; }
 
             public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
             public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
             public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
             public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float curveMultiplier { get => m_CurveMultiplier; set => m_CurveMultiplier = value; }
-            public AnimationCurve curve { get => m_CurveMax; set => m_CurveMax = value; }
-            public AnimationCurve curveMin { get => m_CurveMin; set => m_CurveMin = value; }
-            public AnimationCurve curveMax { get => m_CurveMax; set => m_CurveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
 
             /// <summary>The value at time (0..1 of a lifetime or duration); lerpFactor picks between the two constants or curves.</summary>
             public float Evaluate(float time, float lerpFactor)
@@ -155,19 +117,6 @@ namespace UnityEngine
 
             public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
-            public MinMaxGradient(Color min, Color max) : this() { m_Mode = ParticleSystemGradientMode.TwoColors; m_ColorMin = min; m_ColorMax = max; }
-            public MinMaxGradient(Gradient min, Gradient max) : this()
-            { m_Mode = ParticleSystemGradientMode.TwoGradients; m_GradientMin = min; m_GradientMax = max; }
-
-            public ParticleSystemGradientMode mode { get => m_Mode; set => m_Mode = value; }
-            public Color color { get => m_ColorMax; set => m_ColorMax = value; }
-            public Color colorMin { get => m_ColorMin; set => m_ColorMin = value; }
-            public Color colorMax { get => m_ColorMax; set => m_ColorMax = value; }
-            public Gradient gradient { get => m_GradientMax; set => m_GradientMax = value; }
-            public Gradient gradientMin { get => m_GradientMin; set => m_GradientMin = value; }
-            public Gradient gradientMax { get => m_GradientMax; set => m_GradientMax = value; }
-
-            public Color Evaluate(float time) => Evaluate(time, 1f);
 
             public Color Evaluate(float time, float lerpFactor)
             {
@@ -182,9 +131,6 @@ namespace UnityEngine
             }
 
             private static Color Eval(Gradient g, float t) => g == null ? Color.white : g.Evaluate(t);
-
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         [Serializable]
@@ -195,9 +141,6 @@ namespace UnityEngine
             [SerializeField] private int m_CycleCount;
 
             public Burst(float _time, short _count) : this(_time, new MinMaxCurve(_count)) { }
-            public Burst(float _time, short _minCount, short _maxCount) : this(_time, new MinMaxCurve(_minCount, _maxCount)) { }
-            public Burst(float _time, short _minCount, short _maxCount, int _cycleCount, float _repeatInterval)
-                : this(_time, new MinMaxCurve(_minCount, _maxCount)) { m_CycleCount = _cycleCount; m_RepeatInterval = _repeatInterval; }
             public Burst(float _time, MinMaxCurve _count)
             { m_Time = _time; m_Count = _count; m_CycleCount = 1; m_RepeatInterval = 0.01f; m_Probability = 1f; }
 
@@ -225,11 +168,6 @@ namespace UnityEngine
             public float startSize { get => m_Size; set { m_Size = value; hasSize = true; } }
             public Color32 startColor { get => m_Color; set { m_Color = value; hasColor = true; } }
             public bool applyShapeToPosition { get; set; }
-            public void ResetPosition() => hasPosition = false;
-            public void ResetVelocity() => hasVelocity = false;
-            public void ResetStartLifetime() => hasLifetime = false;
-            public void ResetStartSize() => hasSize = false;
-            public void ResetStartColor() => hasColor = false;
         }
 
         /// <summary>One live particle (position and velocity in the system's simulation space).</summary>
@@ -242,14 +180,6 @@ namespace UnityEngine
             public float remainingLifetime { get; set; }
             public float startSize { get; set; }
             public Color32 startColor { get; set; }
-
-            private float Age => startLifetime > 0f ? Mathf.Clamp01(1f - remainingLifetime / startLifetime) : 1f;
-
-            public float GetCurrentSize(ParticleSystem system) =>
-                startSize * (system.m_SizeEnabled ? system.m_Size.Evaluate(Age, seed) : 1f);
-
-            public Color32 GetCurrentColor(ParticleSystem system) =>
-                system.m_ColorEnabled ? (Color32)((Color)startColor * system.m_Color.Evaluate(Age, seed)) : startColor;
         }
     }
 }

@@ -21,12 +21,10 @@ namespace UnityEngine
         private HashSet<Material> m_Owned; // the per-renderer copies the materials getters made
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public LightProbeUsage lightProbeUsage { get => m_LightProbeUsage; set => m_LightProbeUsage = value; }
         public ReflectionProbeUsage reflectionProbeUsage { get => m_ReflectionProbeUsage; set => m_ReflectionProbeUsage = value; }
-        public int sortingOrder { get => m_SortingOrder; set => m_SortingOrder = value; }
 
         public Material sharedMaterial
         {
@@ -39,9 +37,6 @@ namespace UnityEngine
             get => (Material[])m_Materials.Clone();
             set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
-
-        /// <summary>The first material as this renderer's own copy (made on first read, then kept as the shared one).</summary>
-        public Material material { get => m_Materials.Length > 0 ? Own(0) : null; set => sharedMaterial = value; }
 
         public Material[] materials
         {
@@ -83,26 +78,8 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        private Mesh m_Instance;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-
-        /// <summary>This filter's own copy of the mesh, made on first read (an empty new mesh when there is none).</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) m_Mesh = m_Instance = new Mesh();
-                else if (!ReferenceEquals(m_Mesh, m_Instance))
-                {
-                    string n = m_Mesh.name;
-                    m_Mesh = m_Instance = Instantiate(m_Mesh);
-                    m_Mesh.name = n + " Instance";
-                }
-                return m_Mesh;
-            }
-            set => m_Mesh = value;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -124,7 +101,6 @@ namespace UnityEngine
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
-        public bool updateWhenOffscreen { get => m_UpdateWhenOffscreen; set => m_UpdateWhenOffscreen = value; }
 
         internal override Mesh BoundsMesh() => m_Mesh;
         internal override Transform BoundsTransform() => m_RootBone != null ? m_RootBone : transform;
@@ -148,45 +124,15 @@ namespace UnityEngine
             set { if (value < 0) value = 0; Array.Resize(ref m_Positions, value); }
         }
 
-        public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
         /// <summary>Sets the first positionCount points (set positionCount first, as with the engine).</summary>
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, m_Positions, Math.Min(positions.Length, m_Positions.Length));
 
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
-        }
-
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
-        public float widthMultiplier { get => m_WidthMultiplier; set => m_WidthMultiplier = value; }
         public Color startColor { get => m_StartColor; set { m_StartColor = value; m_Gradient = null; } }
         public Color endColor { get => m_EndColor; set { m_EndColor = value; m_Gradient = null; } }
 
-        /// <summary>The set gradient, or one made from startColor and endColor.</summary>
-        public Gradient colorGradient
-        {
-            get
-            {
-                if (m_Gradient != null) return m_Gradient;
-                var g = new Gradient();
-                g.SetKeys(new[] { new GradientColorKey(m_StartColor, 0f), new GradientColorKey(m_EndColor, 1f) },
-                          new[] { new GradientAlphaKey(m_StartColor.a, 0f), new GradientAlphaKey(m_EndColor.a, 1f) });
-                return g;
-            }
-            set
-            {
-                m_Gradient = value;
-                if (value != null) { m_StartColor = value.Evaluate(0f); m_EndColor = value.Evaluate(1f); }
-            }
-        }
-
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
-        public bool loop { get => m_Loop; set => m_Loop = value; }
         public LineAlignment alignment { get => m_Alignment; set => m_Alignment = value; }
         public LineTextureMode textureMode { get => m_TextureMode; set => m_TextureMode = value; }
         public int numCapVertices { get => m_NumCapVertices; set => m_NumCapVertices = value; }

@@ -20,14 +20,11 @@ namespace UnityEngine
         public virtual int height => m_Height;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public int anisoLevel { get; set; } = 1;
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => false;
     }
 
     /// <summary>
-    /// Keeps its pixels as 8-bit RGBA whatever the format. Stand-in choice: after Apply(.., true) isReadable is
-    /// false and writing pixels throws, but GetPixels32/GetPixels/GetPixel still answer so hosts and tests can look.
+    /// Keeps its pixels as 8-bit RGBA whatever the format. Stand-in choice: after Apply(.., true) writing pixels
+    /// throws, but GetPixels32/GetPixels/GetPixel still answer so hosts and tests can look.
     /// </summary>
     public sealed class Texture2D : Texture
     {
@@ -35,7 +32,6 @@ namespace UnityEngine
         private bool m_Readable = true, m_Mips;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -46,11 +42,8 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public override bool isReadable => m_Readable;
-        public override int mipmapCount => m_Mips ? 1 + (int)Math.Floor(Math.Log2(Math.Max(m_Width, m_Height))) : 1;
 
         public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-        public Color[] GetPixels() => Array.ConvertAll(m_Pixels, c => (Color)c);
 
         public void SetPixels32(Color32[] colors)
         {
@@ -58,46 +51,9 @@ namespace UnityEngine
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
 
-        public void SetPixels(Color[] colors)
-        {
-            CheckWrite(colors?.Length ?? 0);
-            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckWrite(m_Pixels.Length);
-            if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
-        }
-
-        /// <summary>The pixel at (x, y), outside coordinates wrapped or clamped by wrapMode.</summary>
-        public Color GetPixel(int x, int y) => m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            float x = u * m_Width - 0.5f, y = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
-            return Color.Lerp(a, b, fy);
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) m_Readable = false;
-        }
-
-        private int Wrap(int i, int n)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Repeat: return ((i % n) + n) % n;
-                case TextureWrapMode.Mirror:
-                    int p = ((i % (2 * n)) + 2 * n) % (2 * n);
-                    return p < n ? p : 2 * n - 1 - p;
-                default: return Math.Clamp(i, 0, n - 1);
-            }
         }
 
         private void CheckWrite(int length)

@@ -140,14 +140,6 @@ namespace ValheimStandIn
             running = false;
         }
 
-        /// <summary>An item prefab by name: the game's database (which holds the mods' items too),
-        /// else the content set.</summary>
-        public static GameObject ItemPrefab(string name)
-        {
-            GameObject g = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-            return g != null ? g : Content.Get(name);
-        }
-
         // ------------------------------------------------------------------ helpers
 
         static void Word(string token, string text)

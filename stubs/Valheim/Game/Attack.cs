@@ -8,10 +8,7 @@ using ValheimStandIn;
 [Serializable]
 public class Attack
 {
-    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-
     public string m_attackAnimation = "";
-    public AttackType m_attackType;
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 1f;
     public float m_attackAngle = 90f;

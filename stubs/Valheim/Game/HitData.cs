@@ -67,7 +67,6 @@ public class HitData
     public bool m_blockable = true;
     public float m_pushForce;
     public float m_staggerMultiplier = 1f;
-    public float m_backstabBonus = 1f;
     public Vector3 m_point;
     public Vector3 m_dir;
     public Skills.SkillType m_skill;

@@ -49,7 +49,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_quality = 1;
         public int m_stack = 1;
-        public int m_variant;
         public GameObject m_dropPrefab;
         public bool m_equipped;
 
@@ -66,14 +65,6 @@ public class ItemDrop : MonoBehaviour
         public ItemData Clone()
         {
             return (ItemData)MemberwiseClone();
-        }
-
-        internal bool IsWeapon()
-        {
-            ItemType t = m_shared.m_itemType;
-            return t == ItemType.OneHandedWeapon || t == ItemType.Bow || t == ItemType.TwoHandedWeapon ||
-                   t == ItemType.TwoHandedWeaponLeft || t == ItemType.Torch || t == ItemType.Tool ||
-                   t == ItemType.Attach_Atgeir;
         }
 
         internal bool IsTwoHanded()

@@ -14,7 +14,6 @@ namespace ValheimStandIn
     {
         // The id of this peer (ZNet's local peer id). Routed calls sent to everybody arrive here from it.
         public static long LocalPeerID = 1;
-        public static long ServerPeerID = 1;
         // The user id in the ZDOIDs of the world's objects (the same in every run, whatever the peer id).
         public static long WorldUserID = 1;
         // The counter that numbers the ZDOs; ZNetScene.Awake (a new world) starts it again at 1.
@@ -160,13 +159,6 @@ public class ZNetScene : MonoBehaviour
         return null;
     }
 
-    public GameObject GetPrefab(int hash)
-    {
-        foreach (GameObject go in m_prefabs)
-            if (go != null && go.name.GetStableHashCode() == hash) return go;
-        return null;
-    }
-
     // The live object whose ZDO has this id.
     public GameObject FindInstance(ZDOID id)
     {
@@ -205,7 +197,6 @@ public class ZPackage
     public void Write(string v) { m_writer.Write(v ?? ""); }
     public void Write(Vector3 v) { m_writer.Write(v.x); m_writer.Write(v.y); m_writer.Write(v.z); }
     public void Write(ZDOID v) { m_writer.Write(v.m_userID); m_writer.Write(v.m_id); }
-    public void Write(byte[] v) { v = v ?? new byte[0]; m_writer.Write(v.Length); m_writer.Write(v); }
 
     public int ReadInt() { return m_reader.ReadInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
@@ -213,7 +204,6 @@ public class ZPackage
     public string ReadString() { return m_reader.ReadString(); }
     public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(); return new Vector3(x, y, z); }
     public ZDOID ReadZDOID() { long u = ReadLong(); return new ZDOID(u, m_reader.ReadUInt32()); }
-    public byte[] ReadByteArray() { return m_reader.ReadBytes(ReadInt()); }
 
     // Every byte written, whatever has been read.
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
@@ -252,6 +242,4 @@ public class ZRoutedRpc
         }
         f(sender, args);
     }
-
-    public long GetServerPeerID() { return Net.ServerPeerID; }
 }

@@ -66,11 +66,7 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
-
-    public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
 }
 
 public class CraftingStation : MonoBehaviour

@@ -67,8 +67,6 @@ public class Player : Humanoid
         Say.Line("[Game] " + GetPlayerName() + " spawned at " + Say.V(transform.position));
     }
 
-    public Skills GetSkills() { return m_skills; }
-
     public override Vector3 GetMoveDir() { return m_moveDir; }
 
     public float GetStamina() { return m_stamina; }

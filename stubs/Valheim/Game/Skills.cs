@@ -50,14 +50,6 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public bool AddItem(ItemDrop.ItemData item)
-    {
-        if (item == null) return false;
-        if (m_inventory.Contains(item)) return true;
-        m_inventory.Add(item);
-        return true;
-    }
-
     // A new item made from an item prefab (sharing the prefab's SharedData, dropPrefab = the prefab).
     public ItemDrop.ItemData AddItem(GameObject prefab, int stack = 1)
     {
@@ -69,11 +61,6 @@ public class Inventory
         item.m_equipped = false;
         m_inventory.Add(item);
         return item;
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        return m_inventory.Remove(item);
     }
 
     public bool ContainsItem(ItemDrop.ItemData item)
