@@ -24,19 +24,19 @@ namespace UnityEngine
 
     /// <summary>
     /// Keeps its pixels as 8-bit RGBA whatever the format. Stand-in choice: after Apply(.., true) writing pixels
-    /// throws, but GetPixels32/GetPixels/GetPixel still answer so hosts and tests can look.
+    /// throws, but GetPixels32 still answers so hosts and tests can look.
     /// </summary>
     public sealed class Texture2D : Texture
     {
         private Color32[] m_Pixels;
-        private bool m_Readable = true, m_Mips;
+        private bool m_Readable = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture dimensions must be positive");
-            m_Width = width; m_Height = height; format = textureFormat; m_Mips = mipChain;
+            m_Width = width; m_Height = height; format = textureFormat;
             m_Pixels = new Color32[width * height];
             name = "";
         }
