@@ -83,12 +83,13 @@ public class ZDO
     public string GetString(string name, string defaultValue = "") { return Get(m_strings, name, defaultValue); }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return Get(m_vecs, name, defaultValue); }
 
+    // A change is a value a reader would see differently; an unset key reads as the type's default.
     private static bool Put<T>(Dictionary<string, T> d, string key, T value)
     {
         T old;
-        if (d.TryGetValue(key, out old) && EqualityComparer<T>.Default.Equals(old, value)) return false;
+        bool same = EqualityComparer<T>.Default.Equals(d.TryGetValue(key, out old) ? old : default(T), value);
         d[key] = value;
-        return true;
+        return !same;
     }
 
     private static T Get<T>(Dictionary<string, T> d, string key, T def)
