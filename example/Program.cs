@@ -61,6 +61,7 @@ namespace Example
                     to.y = 0f;
                     Player.transform.rotation = Quaternion.LookRotation(to);
                     break;
+                case "restart": World.Start(); Player = World.SpawnPlayer(World.SpawnPoint); Engine.Frame(); break;
                 case "state": State(); break;
                 case "items": Items(); break;
                 default: Out.WriteLine("unknown command: " + w[0]); break;

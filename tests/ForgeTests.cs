@@ -107,8 +107,11 @@ namespace MaceThunderbrand.Tests
             string dir = ExampleRun.NewDir();
             ExampleRun.Edit(dir, "Debug.VerboseLog = true", "Cloning.CloneModdedItems = true", "Cloning.RequireRecipe = true",
                             "Cloning.ExcludeNames = Cheat,,Bone", "Maces.ExtraMaces = SwordIron, NoSuchMace, MaceStormcaller, Club");
-            string output = ExampleRun.Run(dir, "items");
+            string output = ExampleRun.Run(dir, "items\nrestart\nitems");
             Assert.Contains("RuneHammer_Thunderbrand: \"Thunderbrand Rune Hammer\"", output);
+            // The next start of the world raises the event again: every clone is listed once, none is made twice.
+            Assert.Single(Regex.Matches(ExampleRun.After(output, "> restart"), "RuneHammer_Thunderbrand:"));
+            Assert.DoesNotMatch("Registered [1-9][0-9]* thunderbrand maces", ExampleRun.After(output, "> restart"));
             Assert.Contains("SwordIron_Thunderbrand: \"Thunderbrand Iron Sword\" damage slash 55.00, lightning 27.50", output);
             Assert.Contains("[Maces] ExtraMaces: NoSuchMace is not in this game", output);
             Assert.Contains("[Maces] MaceStormcaller already does lightning damage; left alone", output);
