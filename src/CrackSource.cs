@@ -111,8 +111,8 @@ namespace MaceThunderbrand
                 }
         }
 
-        /// <summary>Box blur that keeps the peak of each bolt: the result is the larger of the
-        /// blurred and the original value, so bolts keep their core and gain a glow.</summary>
+        /// <summary>Box blur, doubled and capped at 1. A narrow one (radius 1) keeps each bolt's core
+        /// at full strength and adds a glow around it; a wider one softens the core too.</summary>
         private static float[] Blur(float[] src, int radius)
         {
             float[] outv = new float[src.Length];
