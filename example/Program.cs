@@ -183,8 +183,8 @@ namespace Example
             {
                 int hash = t.Field("m_current" + slot + "ItemHash").GetValue<int>();
                 if (hash == 0) continue;
-                object inst = t.Field("m_" + char.ToLower(slot[0]) + slot.Substring(1) + "ItemInstance").GetValue()
-                              ?? t.Field("m_" + char.ToLower(slot[0]) + slot.Substring(1) + "ItemInstances").GetValue();
+                string field = "m_" + char.ToLower(slot[0]) + slot.Substring(1) + "ItemInstance";
+                object inst = t.Field(field).GetValue() ?? t.Field(field + "s").GetValue();
                 var gos = inst as GameObject != null ? new[] { (GameObject)inst } : ((IEnumerable<GameObject>)inst ?? new GameObject[0]).ToArray();
                 Material[] mats = gos.Where(g => g != null).SelectMany(g => g.GetComponentsInChildren<Renderer>(true))
                     .Where(r => r is MeshRenderer || r is SkinnedMeshRenderer).SelectMany(r => r.sharedMaterials).ToArray();
