@@ -635,7 +635,7 @@ namespace MaceThunderbrand
                     // Example: a Silver face of 0.50 and a Banded face of 0.70, with
                     // RoundShieldSize 0.75, give 0.50 + 0.75 * 0.20 = 0.65. The clamp allows up to
                     // 1.5, which goes past Banded: 0.50 + 1.5 * 0.20 = 0.80.
-                    shieldTarget = Mathf.Lerp(silverFace, bandedFace,
+                    shieldTarget = Mathf.LerpUnclamped(silverFace, bandedFace,
                         Mathf.Clamp(ShieldSizeBetween.Value, 0f, 1.5f));
                     Verbose("[Shields] Silver face " + silverFace.ToString("0.000") + ", Banded face " + bandedFace.ToString("0.000")
                         + " -> round shields are brought to " + shieldTarget.ToString("0.000"));

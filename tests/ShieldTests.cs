@@ -23,6 +23,12 @@ namespace MaceThunderbrand.Tests
             Assert.Contains("[Shields] ShieldWood: size 0.700, roundness 1.00 -> round, scaled x1.07", output);
             // Half a second of frames later the worn shield is still scaled once.
             Assert.Contains("shield attach(Clone) scale 1.07 ", ExampleRun.After(output, "> state"));
+
+            // Above 1 the size goes past the Banded face, up to the 1.5 the setting is clamped to.
+            ExampleRun.Edit(dir, "Shields.RoundShieldSize = 1.5");
+            output = ExampleRun.Run(dir, "equip ShieldSilver\n");
+            Assert.Contains("-> round shields are brought to 0.900", output);
+            Assert.Contains("[Shields] ShieldSilver: size 0.600, roundness 1.00 -> round, scaled x1.50", output);
         }
 
         [Fact]
