@@ -24,16 +24,19 @@ namespace MaceThunderbrand.Tests
         {
             string dir = ExampleRun.NewDir();
             ExampleRun.Edit(dir, "Debug.VerboseLog = true");
-            string output = ExampleRun.Run(dir, "equip MaceIron_Thunderbrand\nsecondary\nwait 1.2\nattack\nwait 1.2\n");
+            string output = ExampleRun.Run(dir, "equip MaceIron_Thunderbrand\nsecondary\nwait 1.2\nattack\nwait 1.2\n"
+                + "equip SledgeIron_Thunderbrand\nsecondary\nwait 1.2\n");
+            string sledge = ExampleRun.After(output, "> equip SledgeIron_Thunderbrand");
+            output = output.Substring(0, output.Length - sledge.Length);
             Assert.Contains("[Secondary] a Thunderbrand secondary attack was started with priority", output);
             Match at = Regex.Match(output, "\\[Strike\\] lightning at \\(([-0-9.]+), ([-0-9.]+), ([-0-9.]+)\\), radius 4.0");
             Assert.True(at.Success, output);
-            // Under the head held in the right hand (x 0.35), ahead of the player, 0.1 m above the ground.
+            // Under the head held low in front in the right hand (x 0.35) as the blow lands, 0.1 m above the ground.
             Vector3 point = new Vector3(float.Parse(at.Groups[1].Value, CultureInfo.InvariantCulture),
                 float.Parse(at.Groups[2].Value, CultureInfo.InvariantCulture), float.Parse(at.Groups[3].Value, CultureInfo.InvariantCulture));
             Assert.Equal(0.1f, point.y, 3);
             Assert.InRange(point.x, 0.2f, 0.5f);
-            Assert.InRange(point.z, 0.2f, 1.5f);
+            Assert.InRange(point.z, 0.5f, 1.5f);
             Assert.Contains("[Camera] shake at", output);
 
             // 27.5 lightning, skill factor 0.802 (Clubs level 1 after the swing's own hit), falloff 1 -> 0.45 at 4 m.
@@ -49,6 +52,9 @@ namespace MaceThunderbrand.Tests
             Assert.Single(Regex.Matches(output, "\\[Strike\\] lightning at"));
             // The primary slot is back: the next main attack is the plain swing.
             Assert.Contains("[Attack] Player starts swing_mace", strike);
+
+            // The sledge's slam (the spawn fix-up's secondary) strikes in front too, past the longer handle.
+            Assert.Matches("\\[Strike\\] lightning at \\(0\\.[2-5], 0\\.1, 1\\.[0-9]\\)", sledge);
         }
 
         [Fact]

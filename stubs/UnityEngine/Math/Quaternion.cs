@@ -38,6 +38,22 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
         }
 
+        // Turns from a to b along the shorter arc at a constant speed; t is clamped to 0..1.
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float dot = Dot(a, b);
+            if (dot < 0f) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); dot = -dot; }
+            float wa = 1f - t, wb = t;
+            if (dot < 0.9995f)
+            {
+                double theta = Math.Acos(dot), s = Math.Sin(theta);
+                wa = (float)(Math.Sin(wa * theta) / s);
+                wb = (float)(Math.Sin(t * theta) / s);
+            }
+            return Normalize(new Quaternion(wa * a.x + wb * b.x, wa * a.y + wb * b.y, wa * a.z + wb * b.z, wa * a.w + wb * b.w));
+        }
+
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);

@@ -27,6 +27,7 @@ public class Attack
 
     [NonSerialized] internal float m_time;
     [NonSerialized] internal bool m_triggered;
+    [NonSerialized] internal Quaternion m_restPose;
 
     // A deep copy of the serialized fields; the run-time state starts empty.
     public Attack Clone()
@@ -49,6 +50,8 @@ public class Attack
         m_weapon = weapon;
         m_time = 0f;
         m_triggered = false;
+        Transform hand = Hand();
+        m_restPose = hand != null ? hand.localRotation : Quaternion.identity;
         ZSyncAnimation zanim = character.m_zanim;
         if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
         Say.Line("[Attack] " + Say.Name(character) + " starts " + Label() + " with " + Say.Item(weapon));
@@ -56,19 +59,33 @@ public class Attack
     }
 
     // Advances the attack by dt; runs the trigger when due. Returns false once it has ended.
+    // The swing's animation: the weapon hand turns from raised behind to low in front, where it is
+    // posed when the trigger runs (the blow lands), then back to the pose it had before the swing.
     internal bool Tick(float dt)
     {
         m_time += dt;
+        float end = Mathf.Max(m_duration, m_triggerTime);
+        Quaternion low = Quaternion.Euler(100f, 0f, 0f);
+        Transform hand = Hand();
         if (!m_triggered && m_time >= m_triggerTime)
         {
             m_triggered = true;
+            if (hand != null) hand.localRotation = low;
             OnAttackTrigger();
         }
-        // The swing's animation: the weapon hand turns from raised behind to low in front, then back.
-        float end = Mathf.Max(m_duration, m_triggerTime);
-        Transform hand = m_character != null && m_character.GetComponent<VisEquipment>() != null ? m_character.GetComponent<VisEquipment>().m_rightHand : null;
-        if (hand != null) hand.localRotation = m_time < end ? Quaternion.Euler(Mathf.Lerp(-80f, 100f, Mathf.SmoothStep(0f, 1f, m_time / end)), 0f, 0f) : Quaternion.identity;
+        else if (hand != null)
+        {
+            hand.localRotation = m_time < m_triggerTime
+                ? Quaternion.Euler(Mathf.Lerp(-80f, 100f, Mathf.SmoothStep(0f, 1f, m_time / m_triggerTime)), 0f, 0f)
+                : Quaternion.Slerp(low, m_restPose, (m_time - m_triggerTime) / Mathf.Max(end - m_triggerTime, 0.0001f));
+        }
         return m_time < end;
+    }
+
+    private Transform Hand()
+    {
+        VisEquipment vis = m_character != null ? m_character.GetComponent<VisEquipment>() : null;
+        return vis != null ? vis.m_rightHand : null;
     }
 
     // The melee hit: the trigger effect and the object spawned on trigger are made, and every enemy
