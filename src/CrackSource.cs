@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace MaceThunderbrand
@@ -24,7 +23,7 @@ namespace MaceThunderbrand
         {
             float x = Mathf.Clamp01(u) * (Width - 1), y = Mathf.Clamp01(v) * (Height - 1);
             int x0 = (int)x, y0 = (int)y;
-            int x1 = Math.Min(x0 + 1, Width - 1), y1 = Math.Min(y0 + 1, Height - 1);
+            int x1 = Mathf.Min(x0 + 1, Width - 1), y1 = Mathf.Min(y0 + 1, Height - 1);
             float fx = x - x0, fy = y - y0;
             float a = cells[y0 * Width + x0] + (cells[y0 * Width + x1] - cells[y0 * Width + x0]) * fx;
             float b = cells[y1 * Width + x0] + (cells[y1 * Width + x1] - cells[y1 * Width + x0]) * fx;
@@ -79,7 +78,7 @@ namespace MaceThunderbrand
             for (int b = 0; b < 14; b++)
             {
                 Bolt(cells, rng, (float)rng.NextDouble() * Size, (float)rng.NextDouble() * Size,
-                     (float)(rng.NextDouble() * Math.PI * 2), 60 + rng.Next(60), 1f, 2);
+                     (float)(rng.NextDouble() * Mathf.PI * 2), 60 + rng.Next(60), 1f, 2);
             }
             return cells;
         }
@@ -89,9 +88,9 @@ namespace MaceThunderbrand
             for (int s = 0; s < steps; s++)
             {
                 angle += (float)(rng.NextDouble() - 0.5) * 0.9f;
-                x += (float)Math.Cos(angle) * 2f;
-                y += (float)Math.Sin(angle) * 2f;
-                int px = ((int)Math.Floor(x) % Size + Size) % Size, py = ((int)Math.Floor(y) % Size + Size) % Size;
+                x += Mathf.Cos(angle) * 2f;
+                y += Mathf.Sin(angle) * 2f;
+                int px = ((int)Mathf.Floor(x) % Size + Size) % Size, py = ((int)Mathf.Floor(y) % Size + Size) % Size;
                 Mark(cells, px, py, strength);
                 if (depth > 0 && rng.NextDouble() < 0.04)
                 {
@@ -107,7 +106,7 @@ namespace MaceThunderbrand
                 for (int dx = 0; dx <= 1; dx++)
                 {
                     int i = ((py + dy) % Size) * Size + (px + dx) % Size;
-                    cells[i] = Math.Max(cells[i], strength);
+                    cells[i] = Mathf.Max(cells[i], strength);
                 }
         }
 
@@ -124,8 +123,8 @@ namespace MaceThunderbrand
                     for (int dy = -radius; dy <= radius; dy++)
                         for (int dx = -radius; dx <= radius; dx++)
                             sum += src[((y + dy + Size) % Size) * Size + (x + dx + Size) % Size];
-                    float blurred = Math.Min(1f, sum / n * 2f);
-                    outv[y * Size + x] = radius > 1 ? blurred : Math.Max(blurred, src[y * Size + x]);
+                    float blurred = Mathf.Min(1f, sum / n * 2f);
+                    outv[y * Size + x] = radius > 1 ? blurred : Mathf.Max(blurred, src[y * Size + x]);
                 }
             return outv;
         }

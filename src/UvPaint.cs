@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 
 namespace MaceThunderbrand
@@ -21,10 +20,10 @@ namespace MaceThunderbrand
             for (int t = 0; t + 2 < tris.Length; t += 3)
             {
                 Vector2 a = Scale(uv[tris[t]], width, height), b = Scale(uv[tris[t + 1]], width, height), c = Scale(uv[tris[t + 2]], width, height);
-                int minX = Math.Max(0, (int)Math.Floor(Math.Min(a.x, Math.Min(b.x, c.x))));
-                int maxX = Math.Min(width - 1, (int)Math.Floor(Math.Max(a.x, Math.Max(b.x, c.x))));
-                int minY = Math.Max(0, (int)Math.Floor(Math.Min(a.y, Math.Min(b.y, c.y))));
-                int maxY = Math.Min(height - 1, (int)Math.Floor(Math.Max(a.y, Math.Max(b.y, c.y))));
+                int minX = Mathf.Max(0, (int)Mathf.Floor(Mathf.Min(a.x, Mathf.Min(b.x, c.x))));
+                int maxX = Mathf.Min(width - 1, (int)Mathf.Floor(Mathf.Max(a.x, Mathf.Max(b.x, c.x))));
+                int minY = Mathf.Max(0, (int)Mathf.Floor(Mathf.Min(a.y, Mathf.Min(b.y, c.y))));
+                int maxY = Mathf.Min(height - 1, (int)Mathf.Floor(Mathf.Max(a.y, Mathf.Max(b.y, c.y))));
                 float area = Cross(a, b, c);
                 for (int py = minY; py <= maxY; py++)
                 {
@@ -38,7 +37,7 @@ namespace MaceThunderbrand
                 }
                 foreach (Vector2 corner in new[] { a, b, c })
                 {
-                    int px = (int)Math.Floor(corner.x), py = (int)Math.Floor(corner.y);
+                    int px = (int)Mathf.Floor(corner.x), py = (int)Mathf.Floor(corner.y);
                     if (px >= 0 && px < width && py >= 0 && py < height) Mark(covered, width, px, py, ref x0, ref y0, ref x1, ref y1);
                 }
             }
