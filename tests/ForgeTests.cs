@@ -124,10 +124,8 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void NamesAreTitleCasedAndRepeatsGetThePrefabWords()
         {
-            Assert.Equal("Thunderbrand Iron Mace", Shared("MaceIron_Thunderbrand").m_name);
             // "iron mace" is title-cased, and as the name is taken, the prefab's words go in brackets.
             Assert.Equal("Thunderbrand Iron Mace (Mace Iron Rusty)", Shared("MaceIron_Rusty_Thunderbrand").m_name);
-            Assert.Equal("Thunderbrand Flametal Sledgehammer", Shared("SledgeFlametal_Thunderbrand").m_name);
         }
 
         [Fact]

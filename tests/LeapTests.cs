@@ -11,17 +11,13 @@ namespace MaceThunderbrand.Tests
 
         static string Run(string script, params string[] settings)
         {
-            string dir = ExampleRun.NewDir();
-            ExampleRun.Edit(dir, new[] { "Debug.VerboseLog = true" }.Concat(settings).ToArray());
-            return ExampleRun.Run(dir, script);
+            return ExampleRun.RunInNewDir(script, new[] { "Debug.VerboseLog = true" }.Concat(settings).ToArray());
         }
 
         static float[] Numbers(string output, string pattern)
         {
             return Regex.Matches(output, pattern).Select(m => float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
         }
-
-        static int Count(string output, string text) { return Regex.Matches(output, Regex.Escape(text)).Count; }
 
         [Fact]
         public void LeapReachesTheHeightWithATrailAndStrikesOnLandingWithoutFallDamage()
@@ -52,7 +48,7 @@ namespace MaceThunderbrand.Tests
         public void NoLeapWithoutAThunderbrandInHand()
         {
             string output = Run("wait 0.5\n" + Jump + "wait 0.8\nstate\nwait 1\nequip MaceIron\nwait 0.5\n" + Jump + "wait 0.8\nstate\n");
-            Assert.Equal(2, Count(output, "[Game] Player jumps"));
+            Assert.Equal(2, ExampleRun.Count(output, "[Game] Player jumps"));
             Assert.DoesNotContain("[Leap] leap from", output);
             Assert.All(Numbers(output, @"\nheight (\S+)"), h => Assert.InRange(h, 0.5f, 3.5f));
         }
@@ -63,8 +59,8 @@ namespace MaceThunderbrand.Tests
             // Lands 2.4 s after the take-off; the second jump comes 1 s later, the third after the 3 s cooldown.
             string output = Run("equip MaceIron_Thunderbrand\nwait 0.5\n" + Jump + "wait 3.4\n" + Jump + "wait 0.8\nstate\nwait 3\n" + Jump + "wait 1\n",
                                 "Leap.CooldownSeconds = 3");
-            Assert.Equal(3, Count(output, "[Game] Player jumps"));
-            Assert.Equal(2, Count(output, "[Leap] leap from"));
+            Assert.Equal(3, ExampleRun.Count(output, "[Game] Player jumps"));
+            Assert.Equal(2, ExampleRun.Count(output, "[Leap] leap from"));
             Assert.InRange(Numbers(output, @"\nheight (\S+)").Single(), 0.5f, 3.5f);
         }
 
@@ -74,8 +70,8 @@ namespace MaceThunderbrand.Tests
             // 100 - 10 for the jump leaves 90 >= 85: a leap that spends 85; the next jump finds too little.
             string output = Run("equip MaceIron_Thunderbrand\nwait 0.5\n" + Jump + "wait 0.1\nstate\nwait 3.5\n" + Jump + "wait 0.8\nstate\n",
                                 "Leap.ExtraStaminaCost = 85");
-            Assert.Equal(2, Count(output, "[Game] Player jumps"));
-            Assert.Equal(1, Count(output, "[Leap] leap from"));
+            Assert.Equal(2, ExampleRun.Count(output, "[Game] Player jumps"));
+            Assert.Equal(1, ExampleRun.Count(output, "[Leap] leap from"));
             float[] stamina = Numbers(output, @"stamina (\S+) holding");
             Assert.Equal(5f, stamina[0], 1);
             float[] heights = Numbers(output, @"\nheight (\S+)");

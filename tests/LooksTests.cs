@@ -10,7 +10,8 @@ namespace MaceThunderbrand.Tests
     [Collection("game")]
     public class LooksTests
     {
-        public LooksTests(GameFixture game) { }
+        private readonly GameFixture game;
+        public LooksTests(GameFixture game) { this.game = game; }
 
         static Transform Attach(Mesh mesh, Material[] mats, bool flipped = false)
         {
@@ -78,6 +79,23 @@ namespace MaceThunderbrand.Tests
             for (int s = 0; s < 2; s++) Assert.Equal(heads[0].GetTriangles(s), heads[1].GetTriangles(s));
             // The GPU copy holds the UVs as Float16.
             Assert.All(heads[0].uv.Zip(heads[1].uv), p => Assert.True((p.First - p.Second).magnitude < 0.001f));
+
+            // The copy in the hand shows arcs (no more than ArcCount), live head sparks and a lit light.
+            Player player = game.Host.Player;
+            try
+            {
+                game.Host.Do("equip MaceIron_Thunderbrand");
+                game.Host.Do("wait 1");
+                ThunderbrandHead held = player.GetComponent<VisEquipment>().m_rightHand.GetComponentInChildren<ThunderbrandHead>();
+                Assert.InRange(held.GetComponentsInChildren<LineRenderer>().Count(l => l.enabled && l.name == "Core"), 1, Plugin.ArcCount.Value);
+                Assert.True(held.GetComponentsInChildren<ParticleSystem>().Single(p => p.name == "ThunderbrandHeadSparks").particleCount > 0);
+                Assert.True(held.GetComponentInChildren<Light>().intensity > 0f);
+            }
+            finally
+            {
+                player.UnequipItem(player.m_rightItem, false);
+                Engine.Run(2f);
+            }
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Example;
 using Xunit;
 
@@ -70,6 +71,17 @@ namespace MaceThunderbrand.Tests
                 return output;
             }
         }
+
+        /// <summary>Runs the script in a new game folder whose cfg has the given "Section.Key = value" settings.</summary>
+        public static string RunInNewDir(string script, params string[] settings)
+        {
+            string dir = NewDir();
+            Edit(dir, settings);
+            return Run(dir, script);
+        }
+
+        /// <summary>How often text appears in output.</summary>
+        public static int Count(string output, string text) { return Regex.Matches(output, Regex.Escape(text)).Count; }
 
         /// <summary>The lines printed after the first line that contains marker.</summary>
         public static string After(string output, string marker)

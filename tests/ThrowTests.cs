@@ -9,19 +9,10 @@ namespace MaceThunderbrand.Tests
     {
         const string Mace = "equip MaceIron_Thunderbrand\n";
 
-        static string Run(string script, params string[] settings)
-        {
-            string dir = ExampleRun.NewDir();
-            ExampleRun.Edit(dir, settings);
-            return ExampleRun.Run(dir, script);
-        }
-
-        static int Count(string text, string part) { return Regex.Matches(text, Regex.Escape(part)).Count; }
-
         [Fact]
         public void ThrownMaceHitsAnEnemyWithLightningAndIsRecalledToHand()
         {
-            string output = Run(Mace + "key F\nwait 0.1\nstate\nwait 0.9\nstate\nkey F\nwait 3\nstate\n");
+            string output = ExampleRun.RunInNewDir(Mace + "key F\nwait 0.1\nstate\nwait 0.9\nstate\nkey F\nwait 3\nstate\n");
             string windUp = ExampleRun.After(output, "[Anim] trigger spear_throw");
             Assert.Contains("stamina 85.00 holding MaceIron_Thunderbrand", windUp);
             string flight = ExampleRun.After(windUp, "> wait 0.9");
@@ -38,7 +29,7 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void MaceInFlightCannotBeEquippedAndIsCaughtIntoTheBagWhenTheHandIsFull()
         {
-            string output = Run(Mace + "key F\nwait 1\n" + Mace + "state\nequip MaceIron\nkey F\nwait 3\nstate\n" + Mace);
+            string output = ExampleRun.RunInNewDir(Mace + "key F\nwait 1\n" + Mace + "state\nequip MaceIron\nkey F\nwait 3\nstate\n" + Mace);
             string refused = ExampleRun.After(output, "> equip MaceIron_Thunderbrand\n[Message] Your mace is in flight");
             Assert.Contains("holding nothing", refused);
             string full = ExampleRun.After(refused, "> equip MaceIron\n[Game] Player equipped Iron Mace");
@@ -51,8 +42,8 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void TooLittleStaminaOrAPlainMaceThrowsNothing()
         {
-            string output = Run(Mace + "key F\nwait 1\nstate\nequip MaceIron\nkey F\nwait 1\nstate\n", "Throw.StaminaCost = 150");
-            Assert.Equal(1, Count(output, "[Message] Not enough stamina"));
+            string output = ExampleRun.RunInNewDir(Mace + "key F\nwait 1\nstate\nequip MaceIron\nkey F\nwait 1\nstate\n", "Throw.StaminaCost = 150");
+            Assert.Equal(1, ExampleRun.Count(output, "[Message] Not enough stamina"));
             Assert.DoesNotContain("spear_throw", output);
             Assert.DoesNotContain("thrown mace", output);
             Assert.Contains("stamina 100.00 holding MaceIron_Thunderbrand", output);
@@ -61,7 +52,7 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void PastRangeItFallsLandsStaysThenComesBackByItself()
         {
-            string output = Run(Mace + "face 0 -10\nkey F\nwait 1\nstate\nwait 0.6\nstate\nwait 0.7\nstate\nwait 0.5\nstate\nwait 2\nstate\n",
+            string output = ExampleRun.RunInNewDir(Mace + "face 0 -10\nkey F\nwait 1\nstate\nwait 0.6\nstate\nwait 0.7\nstate\nwait 0.5\nstate\nwait 2\nstate\n",
                                 "Throw.Range = 6", "Throw.AutoRecallSeconds = 1");
             var states = Regex.Matches(output, @"thrown mace at \((\S+), (\S+), (\S+)\) state (\w+)").Cast<Match>()
                 .Select(m => (z: float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture), y: float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture),
@@ -76,14 +67,14 @@ namespace MaceThunderbrand.Tests
         [Fact]
         public void OnlyTheFirstHitCallsDownTheStrikeAndTheTameGoatIsSpared()
         {
-            string output = Run(Mace + "key F\nwait 2.6\nstate\nkey F\nwait 3\n", "Debug.VerboseLog = true");
+            string output = ExampleRun.RunInNewDir(Mace + "key F\nwait 2.6\nstate\nkey F\nwait 3\n", "Debug.VerboseLog = true");
             Assert.Contains("state Stuck", output);
-            Assert.Equal(1, Count(output, "[Strike] lightning at (0.0, 0.9, 2.0)"));
-            Assert.Equal(1, Count(output, "[MaceImpact]"));
+            Assert.Equal(1, ExampleRun.Count(output, "[Strike] lightning at (0.0, 0.9, 2.0)"));
+            Assert.Equal(1, ExampleRun.Count(output, "[MaceImpact]"));
             Assert.Contains("Brute took 17.9 damage (lightning 17.9)", output);
             // The Lurker far down the path takes the mace going out and coming back, never a strike.
-            Assert.Equal(2, Count(output, "Lurker took 66.0 damage (blunt 44.0, lightning 22.0)"));
-            Assert.Equal(2, Count(output, "Lurker took"));
+            Assert.Equal(2, ExampleRun.Count(output, "Lurker took 66.0 damage (blunt 44.0, lightning 22.0)"));
+            Assert.Equal(2, ExampleRun.Count(output, "Lurker took"));
             Assert.DoesNotContain("Goat took", output);
         }
     }
