@@ -193,7 +193,9 @@ namespace Example
             Material[] skin = vis.m_bodyModel.sharedMaterials;
             Out.WriteLine("skin: " + skin.Count(Cracked) + "/" + skin.Length + " materials cracked, emission "
                           + string.Join(" ", skin.Select(m => (m.IsKeywordEnabled("_EMISSION") ? "on " : "off ") + m.GetColor("_EmissionColor"))));
-            ThunderbrandAura aura = Player.GetComponentInChildren<ThunderbrandAura>();
+            // Within its fade an ended aura is still there beside a new one: the one that has not ended is shown.
+            ThunderbrandAura[] auras = Player.GetComponentsInChildren<ThunderbrandAura>();
+            ThunderbrandAura aura = auras.FirstOrDefault(a => HarmonyLib.Traverse.Create(a).Field("endedAt").GetValue<float>() < 0f) ?? auras.FirstOrDefault();
             Light light = aura != null ? aura.GetComponentInChildren<Light>() : null;
             ParticleSystem sparks = aura != null ? aura.GetComponentInChildren<ParticleSystem>() : null;
             Out.WriteLine("aura: " + (aura == null ? "off" : (sparks != null && !sparks.emission.enabled ? "fading" : "on")
