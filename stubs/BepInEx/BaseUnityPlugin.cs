@@ -30,10 +30,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
-        public override string ToString() { return Metadata.Name + " " + Metadata.Version; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -46,7 +43,7 @@ namespace BepInEx
         {
             BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this };
             Config = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
         }

@@ -22,16 +22,14 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public string Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, string description)
+        protected ConfigEntryBase(ConfigFile file, Type type, object defaultValue, string description)
         {
             ConfigFile = file;
-            Definition = definition;
             SettingType = type;
             DefaultValue = defaultValue;
             Description = description;
@@ -44,10 +42,9 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
-            : base(file, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, string description)
+            : base(file, typeof(T), defaultValue, description)
         {
             value = defaultValue;
         }
@@ -59,8 +56,7 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged();
+                ConfigFile.Save();
             }
         }
 
@@ -75,7 +71,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin owner;
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigFile(string path, bool saveOnInit, BepInPlugin owner)
         {
@@ -89,18 +84,16 @@ namespace BepInEx.Configuration
         {
             ConfigDefinition def = new ConfigDefinition(section, key);
             if (entries.TryGetValue(def, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, def, defaultValue, description);
+            ConfigEntry<T> entry = new ConfigEntry<T>(this, defaultValue, description);
             entries[def] = entry;
             if (orphans.TryGetValue(def, out string saved))
             {
                 try { entry.SetSerializedValue(saved); } catch (Exception) { }
                 orphans.Remove(def);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
-
-        internal void OnSettingChanged() { if (SaveOnConfigSet) Save(); }
 
         public void Reload()
         {

@@ -1,5 +1,4 @@
 // Stand-in for the BepInEx plug-in loader: log sources writing to the console and to BepInEx/LogOutput.log.
-using System;
 using System.IO;
 
 namespace BepInEx.Logging
@@ -20,9 +19,6 @@ namespace BepInEx.Logging
     {
         private static StreamWriter file;
 
-        /// <summary>Stand-in only: every line written, for hosts and tests that watch the log.</summary>
-        public static event Action<string> LineWritten;
-
         public static ManualLogSource CreateLogSource(string name) { return new ManualLogSource(name); }
 
         internal static void OpenLogFile(string path)
@@ -37,7 +33,6 @@ namespace BepInEx.Logging
             string line = "[" + level.ToString().PadRight(7) + ":" + source + "] " + data;
             System.Console.WriteLine(line);
             if (file != null) file.WriteLine(line);
-            LineWritten?.Invoke(line);
         }
     }
 }

@@ -60,13 +60,6 @@ namespace Jotunn.Utils
     [System.AttributeUsage(System.AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : System.Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-
-        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness)
-        {
-            EnforceModOnClients = level;
-            EnforceSameVersion = strictness;
-        }
+        public NetworkCompatibilityAttribute(CompatibilityLevel level, VersionStrictness strictness) { }
     }
 }

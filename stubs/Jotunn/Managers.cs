@@ -10,27 +10,21 @@ namespace Jotunn.Entities
     {
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
-        public bool FixReference { get; }
 
         public CustomItem(GameObject itemPrefab, bool fixReference)
         {
             ItemPrefab = itemPrefab;
             ItemDrop = itemPrefab != null ? itemPrefab.GetComponent<ItemDrop>() : null;
-            FixReference = fixReference;
         }
     }
 
     public class CustomRecipe
     {
         public Recipe Recipe { get; }
-        public bool FixReference { get; }
-        public bool FixRequirementReferences { get; }
 
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
         {
             Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
         }
     }
 }

@@ -11,12 +11,9 @@ namespace UnityEngine
         internal float m_Seconds;
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum Phase { Fixed, Update, EndOfFrame }
         static readonly List<Coroutine> s_running = new List<Coroutine>();
 
         MonoBehaviour m_owner;
@@ -70,23 +67,21 @@ namespace UnityEngine
                 if (ReferenceEquals(c.m_owner, owner) && (routine == null || ReferenceEquals(c.m_routine, routine))) c.Finish();
         }
 
-        bool Due(Phase phase)
+        bool Due()
         {
-            if (m_wait is WaitForFixedUpdate) return phase == Phase.Fixed;
-            if (m_wait is WaitForEndOfFrame) return phase == Phase.EndOfFrame;
-            if (phase != Phase.Update || Engine.s_frameId <= m_frame) return false;
+            if (Engine.s_frameId <= m_frame) return false;
             if (m_wait is WaitForSeconds) return Time.s_time >= m_until - 1e-6;
             if (m_wait is Coroutine other) return other.m_done;
             return true;
         }
 
-        internal static void Tick(Phase phase)
+        internal static void Tick()
         {
             foreach (Coroutine c in s_running.ToArray())
             {
                 if (c.m_done) continue;
                 if (c.m_owner == null) { c.Finish(); continue; }
-                if (c.Due(phase)) c.Step();
+                if (c.Due()) c.Step();
             }
         }
 

@@ -7,12 +7,8 @@ namespace UnityEngine
     {
         /// Length of one frame of Frame() and Run().
         public static float FrameDelta = 1f / 30f;
-        /// After each fixed step (FixedUpdate, then the physics step).
-        public static event Action AfterFixedStep;
         /// Once per frame, after the fixed steps and before Start/Update.
         public static event Action BeforeUpdate;
-        /// Every exception a script message or coroutine threw (they are also logged, as the engine does).
-        public static event Action<Exception> ExceptionThrown;
 
         internal static int s_frameId;
 
@@ -32,21 +28,17 @@ namespace UnityEngine
                 {
                     Lifecycle.Pass(m => m.FixedUpdate);
                     Physics.Simulate(fdt);
-                    AfterFixedStep?.Invoke();
-                    Coroutine.Tick(Coroutine.Phase.Fixed);
                 }
                 finally { Time.s_inFixed = false; }
             }
             BeforeUpdate?.Invoke();
             Lifecycle.Starts();
             Lifecycle.Pass(m => m.Update);
-            Coroutine.Tick(Coroutine.Phase.Update);
+            Coroutine.Tick();
             Lifecycle.Pass(m => m.LateUpdate);
-            Coroutine.Tick(Coroutine.Phase.EndOfFrame);
             Input.EndFrame();
             Object.ProcessDestroys();
             Lifecycle.Compact();
-            Time.frameCount++;
         }
 
         /// Frames of FrameDelta until that many seconds have passed.
@@ -70,7 +62,6 @@ namespace UnityEngine
         internal static void Report(Exception e)
         {
             Debug.LogException(e);
-            ExceptionThrown?.Invoke(e);
         }
     }
 }

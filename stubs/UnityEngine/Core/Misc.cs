@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Debug, LogType, HideFlags, Resources, Application and SerializeField.
+// Stand-in for the Unity engine (UnityEngine): Debug, LogType, HideFlags, Resources and SerializeField.
 using System;
 using System.IO;
 
@@ -12,7 +12,6 @@ namespace UnityEngine
         static void Write(LogType type, string text, string stack = "")
         {
             Console.WriteLine((type == LogType.Log ? "" : type + ": ") + text + (stack.Length > 0 ? "\n" + stack : ""));
-            Application.Raise(text, stack, type);
         }
         static string S(object o) => o?.ToString() ?? "Null";
         public static void LogWarning(object message) => Write(LogType.Warning, S(message));
@@ -31,13 +30,6 @@ namespace UnityEngine
     {
         /// Every live object of the type, prefabs and inactive ones included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => new System.Collections.Generic.List<T>(Object.Live<T>()).ToArray();
-    }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string text, string stack, LogType type) => logMessageReceived?.Invoke(text, stack, type);
     }
 
     [AttributeUsage(AttributeTargets.Field)]

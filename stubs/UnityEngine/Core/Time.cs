@@ -11,14 +11,12 @@ namespace UnityEngine
         public static float time => (float)(s_inFixed ? s_fixedTime : s_time);
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
             s_unscaledDelta = dt;
             s_unscaledTime += dt;
-            s_delta = dt * timeScale;
+            s_delta = dt;
             s_time += s_delta;
         }
 
@@ -27,8 +25,6 @@ namespace UnityEngine
             s_time = s_fixedTime = s_unscaledTime = 0;
             s_delta = s_unscaledDelta = 0f;
             s_inFixed = false;
-            frameCount = 0;
-            timeScale = 1f;
             fixedDeltaTime = 0.02f;
         }
     }

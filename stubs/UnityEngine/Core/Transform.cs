@@ -117,16 +117,6 @@ namespace UnityEngine
             if (m_parent is not null) p = m_parent.InverseTransformPoint(p);
             return InvScale(Quaternion.Inverse(m_lr) * (p - m_lp), m_ls);
         }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            v = m_lr * Vector3.Scale(v, m_ls);
-            return m_parent is null ? v : m_parent.TransformVector(v);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (m_parent is not null) v = m_parent.InverseTransformVector(v);
-            return InvScale(Quaternion.Inverse(m_lr) * v, m_ls);
-        }
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 }

@@ -1,16 +1,13 @@
-// Stand-in for the Unity engine (UnityEngine): the Gradient math type and its GradientMode.
+// Stand-in for the Unity engine (UnityEngine): the Gradient math type.
 using System;
 
 namespace UnityEngine
 {
-    public enum GradientMode { Blend = 0, Fixed = 1 }
-
     [Serializable]
     public class Gradient : IEquatable<Gradient>
     {
         [SerializeField] GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         [SerializeField] GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        [SerializeField] GradientMode m_Mode = GradientMode.Blend;
 
         public GradientColorKey[] colorKeys
         {
@@ -45,7 +42,7 @@ namespace UnityEngine
             {
                 int i = Segment(ck.Length, k => ck[k].time, time, out float s);
                 c = i < 0 ? ck[0].color : i >= ck.Length - 1 ? ck[ck.Length - 1].color
-                    : m_Mode == GradientMode.Fixed ? ck[i + 1].color : Color.LerpUnclamped(ck[i].color, ck[i + 1].color, s);
+                    : Color.LerpUnclamped(ck[i].color, ck[i + 1].color, s);
             }
             float alpha = 1f;
             var ak = m_AlphaKeys;
@@ -53,7 +50,7 @@ namespace UnityEngine
             {
                 int i = Segment(ak.Length, k => ak[k].time, time, out float s);
                 alpha = i < 0 ? ak[0].alpha : i >= ak.Length - 1 ? ak[ak.Length - 1].alpha
-                    : m_Mode == GradientMode.Fixed ? ak[i + 1].alpha : ak[i].alpha + (ak[i + 1].alpha - ak[i].alpha) * s;
+                    : ak[i].alpha + (ak[i + 1].alpha - ak[i].alpha) * s;
             }
             c.a = alpha;
             return c;
@@ -79,7 +76,7 @@ namespace UnityEngine
         {
             if (other is null) return false;
             if (ReferenceEquals(this, other)) return true;
-            if (m_Mode != other.m_Mode || m_ColorKeys.Length != other.m_ColorKeys.Length || m_AlphaKeys.Length != other.m_AlphaKeys.Length) return false;
+            if (m_ColorKeys.Length != other.m_ColorKeys.Length || m_AlphaKeys.Length != other.m_AlphaKeys.Length) return false;
             for (int i = 0; i < m_ColorKeys.Length; i++)
                 if (!m_ColorKeys[i].color.Equals(other.m_ColorKeys[i].color) || m_ColorKeys[i].time != other.m_ColorKeys[i].time) return false;
             for (int i = 0; i < m_AlphaKeys.Length; i++)

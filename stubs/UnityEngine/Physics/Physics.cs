@@ -92,8 +92,8 @@ namespace UnityEngine
 
         /// <summary>
         /// One physics step (the Engine calls it after FixedUpdate): every active, non-kinematic Rigidbody takes
-        /// its pending forces and gravity, moves by velocity * dt, and is then kept from sinking into the
-        /// non-trigger colliders of other objects below it: placed on top, its downward speed zeroed, grounded.
+        /// gravity, moves by velocity * dt, and is then kept from sinking into the non-trigger colliders
+        /// of other objects below it: placed on top, its downward speed zeroed, grounded.
         /// </summary>
         internal static void Simulate(float dt)
         {
@@ -101,16 +101,13 @@ namespace UnityEngine
             {
                 if (rb == null || !rb.gameObject.activeInHierarchy) continue;
                 Transform t = rb.transform;
-                if (rb.m_HasMove) { t.position = rb.m_MoveTo; rb.m_HasMove = false; }
                 if (rb.isKinematic)
                 {
-                    rb.m_Accel = rb.m_DeltaV = Vector3.zero;
                     rb.m_Grounded = false;
                     continue;
                 }
-                Vector3 v = rb.m_Velocity + rb.m_DeltaV + rb.m_Accel * dt;
+                Vector3 v = rb.m_Velocity;
                 if (rb.useGravity) v += s_Gravity * dt;
-                rb.m_Accel = rb.m_DeltaV = Vector3.zero;
 
                 // The body's own solid colliders, before the move.
                 bool any = false;
@@ -123,8 +120,6 @@ namespace UnityEngine
 
                 Vector3 move = v * dt;
                 t.position += move;
-                float w = rb.m_AngularVelocity.magnitude;
-                if (w > 1e-6f) t.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, rb.m_AngularVelocity / w) * t.rotation;
 
                 rb.m_Grounded = false;
                 if (any && v.y <= 0f)

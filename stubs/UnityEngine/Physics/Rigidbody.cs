@@ -8,11 +8,6 @@ namespace UnityEngine
         [SerializeField] private float m_Mass = 1f;
 
         internal Vector3 m_Velocity;
-        internal Vector3 m_AngularVelocity;
-        internal Vector3 m_Accel;       // forces and accelerations waiting for the next step (per second)
-        internal Vector3 m_DeltaV;      // impulses and velocity changes waiting for the next step
-        internal bool m_HasMove;
-        internal Vector3 m_MoveTo;
         internal bool m_Grounded;
 
         public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; } }

@@ -3,14 +3,13 @@ namespace UnityEngine
 {
     public class SphereCollider : Collider
     {
-        [SerializeField] private Vector3 m_Center;
         [SerializeField] private float m_Radius = 0.5f;
 
         private void World(out Vector3 c, out float r)
         {
             Transform t = transform;
             Vector3 s = Abs(t.lossyScale);
-            c = t.TransformPoint(m_Center);
+            c = t.position;
             r = Mathf.Abs(m_Radius) * Mathf.Max(s.x, Mathf.Max(s.y, s.z));
         }
 

@@ -34,8 +34,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>True (the setter is stand-in only, to try the unsupported path).</summary>
-        public static bool supportsAsyncGPUReadback { get; set; } = true;
+        /// <summary>Always true.</summary>
+        public static bool supportsAsyncGPUReadback { get; } = true;
     }
 }
 

@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): effects data - Light and Animator (settings and values kept, nothing lit or animated).
+// Stand-in for the Unity engine (UnityEngine): effects data - Light and Animator (settings kept, nothing lit or animated).
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -11,7 +10,7 @@ namespace UnityEngine
     {
         [SerializeField] private LightType m_Type = LightType.Point;
         [SerializeField] private Color m_Color = Color.white;
-        [SerializeField] private float m_Intensity = 1f, m_Range = 10f, m_SpotAngle = 30f, m_BounceIntensity = 1f;
+        [SerializeField] private float m_Intensity = 1f, m_Range = 10f;
         [SerializeField] private LightShadows m_Shadows = LightShadows.None;
 
         public LightType type { get => m_Type; set => m_Type = value; }
@@ -28,20 +27,15 @@ namespace UnityEngine
     {
         [SerializeField] private string m_Name = "";
         [SerializeField] private AnimatorControllerParameterType m_Type = AnimatorControllerParameterType.Float;
-        [SerializeField] private float m_DefaultFloat;
-        [SerializeField] private int m_DefaultInt;
-        [SerializeField] private bool m_DefaultBool;
 
         public string name { get => m_Name; set => m_Name = value; }
         public AnimatorControllerParameterType type { get => m_Type; set => m_Type = value; }
     }
 
-    /// <summary>Keeps its parameter list (settable here, stand-in only) and the values set on it; a trigger stays set until reset.</summary>
+    /// <summary>Keeps its parameter list (settable here, stand-in only); triggers set on it are not kept.</summary>
     public class Animator : Behaviour
     {
         [SerializeField] private AnimatorControllerParameter[] m_Parameters = new AnimatorControllerParameter[0];
-        [SerializeField] private float m_Speed = 1f;
-        private readonly Dictionary<string, float> m_Values = new Dictionary<string, float>();
 
         public AnimatorControllerParameter[] parameters
         {
@@ -49,6 +43,6 @@ namespace UnityEngine
             set => m_Parameters = value == null ? new AnimatorControllerParameter[0] : (AnimatorControllerParameter[])value.Clone();
         }
 
-        public void SetTrigger(string name) => m_Values[name] = 1f;
+        public void SetTrigger(string name) { }
     }
 }

@@ -6,16 +6,16 @@ namespace UnityEngine
 {
     /// <summary>
     /// Module structs write through to the system. Live particles are simulated each frame in Update (age, gravity,
-    /// velocity over lifetime, movement) and die after their start lifetime; Play emits over time (rate over time and
+    /// movement) and die after their start lifetime; Play emits over time (rate over time and
     /// distance, bursts), looping or for one duration; Emit adds particles at once. Adding one brings a renderer.
     /// </summary>
     public sealed partial class ParticleSystem : Component
     {
         // main
         [SerializeField] private float m_Duration = 5f, m_SimulationSpeed = 1f;
-        [SerializeField] private bool m_Loop = true, m_Prewarm, m_PlayOnAwake = true;
+        [SerializeField] private bool m_Loop = true, m_PlayOnAwake = true;
         [SerializeField] private MinMaxCurve m_StartDelay = 0f, m_StartLifetime = 5f, m_StartSpeed = 5f, m_StartSize = 1f,
-            m_StartRotation = 0f, m_GravityModifier = 0f;
+            m_GravityModifier = 0f;
         [SerializeField] private MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
         [SerializeField] private ParticleSystemSimulationSpace m_SimulationSpace = ParticleSystemSimulationSpace.Local;
         [SerializeField] private ParticleSystemScalingMode m_ScalingMode = ParticleSystemScalingMode.Local;
@@ -28,13 +28,11 @@ namespace UnityEngine
         [SerializeField] private bool m_ShapeEnabled = true;
         [SerializeField] private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
         [SerializeField] private float m_Angle = 25f, m_Radius = 1f, m_Arc = 360f;
-        [SerializeField] private Vector3 m_ShapePosition, m_ShapeRotation, m_ShapeScale = Vector3.one;
-        // colour, size and velocity over lifetime; noise (kept only)
-        [SerializeField] private bool m_ColorEnabled, m_SizeEnabled, m_VelocityEnabled, m_NoiseEnabled;
+        [SerializeField] private Vector3 m_ShapeRotation, m_ShapeScale = Vector3.one;
+        // colour and size over lifetime
+        [SerializeField] private bool m_ColorEnabled, m_SizeEnabled;
         [SerializeField] private MinMaxGradient m_Color = new MinMaxGradient(Color.white);
-        [SerializeField] private MinMaxCurve m_Size = 1f, m_VelX = 0f, m_VelY = 0f, m_VelZ = 0f, m_NoiseStrength = 1f;
-        [SerializeField] private ParticleSystemSimulationSpace m_VelSpace = ParticleSystemSimulationSpace.Local;
-        [SerializeField] private float m_NoiseFrequency = 0.5f;
+        [SerializeField] private MinMaxCurve m_Size = 1f;
 
         // runtime state (a copy starts fresh)
         private readonly List<Particle> m_Live = new List<Particle>();
@@ -106,15 +104,7 @@ namespace UnityEngine
                 if (p.remainingLifetime <= 0f) { m_Live.RemoveAt(i); continue; }
                 float age = p.startLifetime > 0f ? 1f - p.remainingLifetime / p.startLifetime : 1f;
                 p.velocity += gravity * (m_GravityModifier.Evaluate(age, p.seed) * dt);
-                Vector3 v = p.velocity;
-                if (m_VelocityEnabled)
-                {
-                    var extra = new Vector3(m_VelX.Evaluate(age, p.seed), m_VelY.Evaluate(age, p.seed), m_VelZ.Evaluate(age, p.seed));
-                    if (m_VelSpace != m_SimulationSpace)
-                        extra = world ? transform.rotation * extra : transform.InverseTransformDirection(extra);
-                    v += extra;
-                }
-                p.position += v * dt;
+                p.position += p.velocity * dt;
                 m_Live[i] = p;
             }
 
@@ -222,7 +212,7 @@ namespace UnityEngine
                     break;
             }
             Quaternion rot = Quaternion.Euler(m_ShapeRotation);
-            pos = rot * Vector3.Scale(pos, m_ShapeScale) + m_ShapePosition;
+            pos = rot * Vector3.Scale(pos, m_ShapeScale);
             dir = rot * dir;
         }
 
@@ -240,7 +230,7 @@ namespace UnityEngine
                 pos = tr.position + tr.rotation * Vector3.Scale(pos, scale);
                 vel = tr.rotation * vel;
             }
-            if (e.hasPosition) pos = e.applyShapeToPosition ? e.position + (pos - (m_SimulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero)) : e.position;
+            if (e.hasPosition) pos = e.position;
             float life = e.hasLifetime ? e.startLifetime : m_StartLifetime.Evaluate(t, R());
             var p = new Particle
             {
@@ -259,8 +249,7 @@ namespace UnityEngine
     public class ParticleSystemRenderer : Renderer
     {
         [SerializeField] private ParticleSystemRenderMode m_RenderMode = ParticleSystemRenderMode.Billboard;
-        [SerializeField] private float m_LengthScale = 2f, m_VelocityScale, m_CameraVelocityScale, m_MinParticleSize, m_MaxParticleSize = 0.5f;
-        [SerializeField] private Mesh m_Mesh;
+        [SerializeField] private float m_LengthScale = 2f, m_VelocityScale, m_CameraVelocityScale;
 
         public ParticleSystemRenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
         public float lengthScale { get => m_LengthScale; set => m_LengthScale = value; }
@@ -272,8 +261,8 @@ namespace UnityEngine
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, RandomColor = 4 }
 
     public enum ParticleSystemShapeType
     {

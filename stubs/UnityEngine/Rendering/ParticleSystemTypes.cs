@@ -66,39 +66,25 @@ namespace UnityEngine
             public MinMaxCurve size { get => s.m_Size; set => s.m_Size = value; }
         }
 
-        public struct VelocityOverLifetimeModule
-        {
-            private readonly ParticleSystem s;
-            public MinMaxCurve x { get => s.m_VelX; set => s.m_VelX = value; }
-        }
-
         [Serializable]
         public struct MinMaxCurve
         {
             [SerializeField] private ParticleSystemCurveMode m_Mode;
             [SerializeField] private float m_CurveMultiplier, m_ConstantMin, m_ConstantMax;
-            [SerializeField] private AnimationCurve m_CurveMin, m_CurveMax;
+            [SerializeField] private AnimationCurve m_CurveMax;
 
             public MinMaxCurve(float constant) : this() { m_Mode = ParticleSystemCurveMode.Constant; m_ConstantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { m_Mode = ParticleSystemCurveMode.TwoConstants; m_ConstantMin = min; m_ConstantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this()
             { m_Mode = ParticleSystemCurveMode.Curve; m_CurveMultiplier = multiplier; m_CurveMax = curve; }
 
-            public ParticleSystemCurveMode mode { get => m_Mode; set => m_Mode = value; }
-            public float constant { get => m_ConstantMax; set => m_ConstantMax = value; }
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
-
-            /// <summary>The value at time (0..1 of a lifetime or duration); lerpFactor picks between the two constants or curves.</summary>
+            /// <summary>The value at time (0..1 of a lifetime or duration); lerpFactor picks between the two constants.</summary>
             public float Evaluate(float time, float lerpFactor)
             {
                 switch (m_Mode)
                 {
                     case ParticleSystemCurveMode.TwoConstants: return m_ConstantMin + (m_ConstantMax - m_ConstantMin) * lerpFactor;
                     case ParticleSystemCurveMode.Curve: return Eval(m_CurveMax, time) * m_CurveMultiplier;
-                    case ParticleSystemCurveMode.TwoCurves:
-                        float a = Eval(m_CurveMin, time), b = Eval(m_CurveMax, time);
-                        return (a + (b - a) * lerpFactor) * m_CurveMultiplier;
                     default: return m_ConstantMax;
                 }
             }
@@ -112,8 +98,8 @@ namespace UnityEngine
         public struct MinMaxGradient
         {
             [SerializeField] private ParticleSystemGradientMode m_Mode;
-            [SerializeField] private Gradient m_GradientMin, m_GradientMax;
-            [SerializeField] private Color m_ColorMin, m_ColorMax;
+            [SerializeField] private Gradient m_GradientMax;
+            [SerializeField] private Color m_ColorMax;
 
             public MinMaxGradient(Color color) : this() { m_Mode = ParticleSystemGradientMode.Color; m_ColorMax = color; }
             public MinMaxGradient(Gradient gradient) : this() { m_Mode = ParticleSystemGradientMode.Gradient; m_GradientMax = gradient; }
@@ -122,9 +108,7 @@ namespace UnityEngine
             {
                 switch (m_Mode)
                 {
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_ColorMin, m_ColorMax, lerpFactor);
                     case ParticleSystemGradientMode.Gradient: return Eval(m_GradientMax, time);
-                    case ParticleSystemGradientMode.TwoGradients: return Color.Lerp(Eval(m_GradientMin, time), Eval(m_GradientMax, time), lerpFactor);
                     case ParticleSystemGradientMode.RandomColor: return Eval(m_GradientMax, lerpFactor);
                     default: return m_ColorMax;
                 }
@@ -146,8 +130,6 @@ namespace UnityEngine
 
             public float time { get => m_Time; set => m_Time = value; }
             public MinMaxCurve count { get => m_Count; set => m_Count = value; }
-            public short minCount { get => (short)(m_Count.mode == ParticleSystemCurveMode.TwoConstants ? m_Count.constantMin : m_Count.constant); set => m_Count = new MinMaxCurve(value, maxCount); }
-            public short maxCount { get => (short)m_Count.constantMax; set => m_Count = new MinMaxCurve(minCount, value); }
             /// <summary>How many times it fires (0 = for the whole duration).</summary>
             public int cycleCount { get => m_CycleCount; set => m_CycleCount = value; }
             public float repeatInterval { get => m_RepeatInterval; set => m_RepeatInterval = value; }
@@ -167,7 +149,6 @@ namespace UnityEngine
             public float startLifetime { get => m_Lifetime; set { m_Lifetime = value; hasLifetime = true; } }
             public float startSize { get => m_Size; set { m_Size = value; hasSize = true; } }
             public Color32 startColor { get => m_Color; set { m_Color = value; hasColor = true; } }
-            public bool applyShapeToPosition { get; set; }
         }
 
         /// <summary>One live particle (position and velocity in the system's simulation space).</summary>

@@ -17,7 +17,6 @@ namespace UnityEngine
         [SerializeField] private bool m_ReceiveShadows = true;
         [SerializeField] private LightProbeUsage m_LightProbeUsage = LightProbeUsage.BlendProbes;
         [SerializeField] private ReflectionProbeUsage m_ReflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
-        [SerializeField] private int m_SortingOrder;
         private HashSet<Material> m_Owned; // the per-renderer copies the materials getters made
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
@@ -96,7 +95,6 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
         [SerializeField] private Transform[] m_Bones = new Transform[0];
         [SerializeField] private Transform m_RootBone;
-        [SerializeField] private bool m_UpdateWhenOffscreen;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
         public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
@@ -110,10 +108,9 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         [SerializeField] private Vector3[] m_Positions = { Vector3.zero, new Vector3(0f, 0f, 1f) };
-        [SerializeField] private float m_StartWidth = 1f, m_EndWidth = 1f, m_WidthMultiplier = 1f;
+        [SerializeField] private float m_StartWidth = 1f, m_EndWidth = 1f;
         [SerializeField] private Color m_StartColor = Color.white, m_EndColor = Color.white;
-        [SerializeField] private Gradient m_Gradient;
-        [SerializeField] private bool m_UseWorldSpace = true, m_Loop;
+        [SerializeField] private bool m_UseWorldSpace = true;
         [SerializeField] private LineAlignment m_Alignment = LineAlignment.View;
         [SerializeField] private LineTextureMode m_TextureMode = LineTextureMode.Stretch;
         [SerializeField] private int m_NumCapVertices, m_NumCornerVertices;
@@ -129,8 +126,8 @@ namespace UnityEngine
 
         public float startWidth { get => m_StartWidth; set => m_StartWidth = value; }
         public float endWidth { get => m_EndWidth; set => m_EndWidth = value; }
-        public Color startColor { get => m_StartColor; set { m_StartColor = value; m_Gradient = null; } }
-        public Color endColor { get => m_EndColor; set { m_EndColor = value; m_Gradient = null; } }
+        public Color startColor { get => m_StartColor; set { m_StartColor = value; } }
+        public Color endColor { get => m_EndColor; set { m_EndColor = value; } }
 
         public bool useWorldSpace { get => m_UseWorldSpace; set => m_UseWorldSpace = value; }
         public LineAlignment alignment { get => m_Alignment; set => m_Alignment = value; }

@@ -24,8 +24,6 @@ namespace ValheimStandIn
         public static readonly List<Recipe> Recipes = new List<Recipe>();
         /// <summary>Localization words: token without '$' to text.</summary>
         public static readonly Dictionary<string, string> Words = new Dictionary<string, string>();
-        /// <summary>Prefabs whose model meshes are made non-readable, as the game's own meshes are.</summary>
-        public static readonly List<string> NonReadable = new List<string>();
         static readonly Dictionary<string, GameObject> byName = new Dictionary<string, GameObject>();
 
         [Flags]
@@ -45,7 +43,7 @@ namespace ValheimStandIn
         public static void Build()
         {
             if (Root != null) return;
-            Prefabs.Clear(); Items.Clear(); Recipes.Clear(); Words.Clear(); NonReadable.Clear(); byName.Clear();
+            Prefabs.Clear(); Items.Clear(); Recipes.Clear(); Words.Clear(); byName.Clear();
             Root = new GameObject("_GamePrefabs");
             Root.SetActive(false);
             Object.DontDestroyOnLoad(Root);
@@ -283,7 +281,6 @@ namespace ValheimStandIn
             sh.m_name = token;
             sh.m_description = token + "_description";
             sh.m_itemType = type;
-            sh.m_weight = 1f;
             Word(token, text);
             Word(token + "_description", "A " + text.ToLowerInvariant() + ".");
             return drop;
@@ -297,8 +294,6 @@ namespace ValheimStandIn
         static ItemDrop Item(string name, string token, string text, ItemDrop.ItemData.ItemType type, Color c)
         {
             ItemDrop drop = ItemRoot(name, token, text, type, new Vector3(0f, 0.1f, 0f), new Vector3(0.2f, 0.2f, 0.2f));
-            drop.m_itemData.m_shared.m_maxStackSize = type == ItemDrop.ItemData.ItemType.Material ? 50 : 20;
-            drop.m_itemData.m_shared.m_maxQuality = 1;
             Model(New("attach", drop.transform), Art.Box(name + "_mesh", new Vector3(0f, 0.1f, 0f), new Vector3(0.2f, 0.2f, 0.2f)), Art.Material(name + "_mat", c));
             return drop;
         }
@@ -365,7 +360,6 @@ namespace ValheimStandIn
             if ((look & Look.NonReadable) != 0)
             {
                 foreach (Mesh m in meshes) Art.MakeNonReadable(m);
-                NonReadable.Add(name);
             }
 
             Transform trail = New("trail", New("equiped", attach).transform).transform;
@@ -375,9 +369,6 @@ namespace ValheimStandIn
             ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
             sh.m_skillType = skill;
             sh.m_animationState = state;
-            sh.m_weight = twoHanded ? 8f : 2f;
-            sh.m_maxQuality = 4;
-            sh.m_equipDuration = 0.5f;
             sh.m_attackForce = twoHanded ? 100f : 50f;
             sh.m_blockPower = twoHanded ? 20f : 10f;
             HitData.DamageTypes d = new HitData.DamageTypes();
@@ -410,13 +401,10 @@ namespace ValheimStandIn
                 if (nonReadable) Art.MakeNonReadable(m);
                 Model(New(child, drop.transform), m, mat);
             }
-            if (nonReadable) NonReadable.Add(name);
             ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
             sh.m_skillType = Skills.SkillType.Blocking;
             sh.m_animationState = ItemDrop.ItemData.AnimationState.Shield;
             sh.m_blockPower = blockPower;
-            sh.m_weight = 5f;
-            sh.m_maxQuality = 3;
             sh.m_blockEffect = Effect1(Get("fx_block"));
             sh.m_hitEffect = Effect1(Get("fx_hit_blunt"));
             return drop;
@@ -437,7 +425,7 @@ namespace ValheimStandIn
                 default: center = new Vector3(0f, 1.1f, -0.2f); size = new Vector3(0.6f, 1f, 0.04f); break;
             }
             Mesh mesh = Art.Box(name + "_mesh", center, size);
-            if (nonReadable) { Art.MakeNonReadable(mesh); NonReadable.Add(name); }
+            if (nonReadable) Art.MakeNonReadable(mesh);
             if (type == ItemDrop.ItemData.ItemType.Helmet)
                 Model(New("attach", drop.transform), mesh, mat);
             else
@@ -446,8 +434,6 @@ namespace ValheimStandIn
                 skin.sharedMesh = mesh;
                 skin.sharedMaterials = new[] { mat };
             }
-            drop.m_itemData.m_shared.m_weight = 5f;
-            drop.m_itemData.m_shared.m_maxQuality = 4;
             return drop;
         }
 
@@ -474,7 +460,6 @@ namespace ValheimStandIn
             HitData.DamageTypes d = new HitData.DamageTypes();
             d.m_blunt = 4f;
             sh.m_damages = d;
-            sh.m_maxQuality = 1;
             sh.m_hitEffect = Effect1(Get("fx_hit_blunt"));
             return drop;
         }

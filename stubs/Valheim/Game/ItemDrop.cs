@@ -37,13 +37,9 @@ public class ItemDrop : MonoBehaviour
             public float m_attackForce = 30f;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public float m_blockPower = 10f;
-            public int m_maxQuality = 4;
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_hitTerrainEffect = new EffectList();
             public EffectList m_blockEffect = new EffectList();
-            public int m_maxStackSize = 1;
-            public float m_weight = 1f;
-            public float m_equipDuration = 0.5f;
         }
 
         public SharedData m_shared = new SharedData();
