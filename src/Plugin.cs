@@ -1721,7 +1721,7 @@ namespace MaceThunderbrand
             ShieldResize = Config.Bind("Shields", "ResizeRoundShields", true,
                 "Bring all round shields (round shield, bucklers, banded, ...) to one size between the Silver and the Banded shield, always, whatever you hold. Takes effect on the next start of the game.");
             ShieldSizeBetween = Config.Bind("Shields", "RoundShieldSize", 0.75f,
-                "Where that size sits: 0 = as big as the Silver shield, 1 = as big as the Banded shield, 0.75 = three quarters of the way to Banded. Takes effect on the next start of the game.");
+                "Where that size sits: 0 = as big as the Silver shield, 1 = as big as the Banded shield, 0.75 = three quarters of the way to Banded, up to 1.5 = half as far again past Banded. Takes effect on the next start of the game.");
             ShieldBackOffset = Config.Bind("Shields", "BackDistance", 0.09f,
                 "How far a shield carried on your back sits behind your back, in meters, so it clears your cape. Raise it if it still clips. Changes apply live.");
             ShieldBackLift = Config.Bind("Shields", "BackLift", 0f,
