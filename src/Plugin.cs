@@ -63,7 +63,7 @@ namespace MaceThunderbrand
         internal static ConfigEntry<bool> CloneModdedItems;
         internal static ConfigEntry<bool> CloneRequireRecipe;
         internal static ConfigEntry<string> CloneExclude;
-        internal static readonly Dictionary<string, string> AutoBases = new Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> CloneBases = new Dictionary<string, string>();
 
         // ------- config: cloning -------
 
@@ -398,7 +398,7 @@ namespace MaceThunderbrand
         /// </summary>
         internal static void FixRecipeStations()
         {
-            if (AutoBases.Count == 0 || ObjectDB.instance == null || ObjectDB.instance.m_recipes == null)
+            if (CloneBases.Count == 0 || ObjectDB.instance == null || ObjectDB.instance.m_recipes == null)
                 return;
             Dictionary<string, Recipe> index = new Dictionary<string, Recipe>();
             foreach (Recipe r in ObjectDB.instance.m_recipes)
@@ -408,7 +408,7 @@ namespace MaceThunderbrand
                 if (!index.ContainsKey(key)) index[key] = r;
             }
             int fixedCount = 0;
-            foreach (KeyValuePair<string, string> pair in AutoBases)
+            foreach (KeyValuePair<string, string> pair in CloneBases)
             {
                 // Both the clone's recipe and the base's recipe must exist. A base that is not
                 // crafted leaves the clone's recipe as it was made.
@@ -995,11 +995,11 @@ namespace MaceThunderbrand
                 ItemDrop drop = g != null ? g.GetComponent<ItemDrop>() : null;
                 if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
                 var cand = drop.m_itemData.m_shared;
-                bool mace = cand.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon ||
-                            cand.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
-                if (!mace || cand.m_skillType != Skills.SkillType.Clubs) continue;
+                bool isWeapon = cand.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon ||
+                                cand.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+                if (!isWeapon || cand.m_skillType != Skills.SkillType.Clubs) continue;
                 if (known.Contains(g.name) || g.name.EndsWith("_Thunderbrand")) continue;
-                // Without CloneModdedItems, only names starting with Club, Mace or Sledge pass.
+                // Without CloneModdedItems, only Club and names starting with Mace or Sledge pass.
                 // This is how other mods' weapons are told apart here.
                 if (!VanillaMaceName(g.name) && !CloneModdedItems.Value) continue;
 
@@ -1148,7 +1148,7 @@ namespace MaceThunderbrand
 
             // This records the clone-to-base pairing that FixRecipeStations and SyncTwoHanded rely
             // on later. It is only set for clones that got this far.
-            AutoBases[newName] = def.BaseName;
+            CloneBases[newName] = def.BaseName;
             Verbose("Registered " + newName + ": base " + baseTotal + " -> +" + shared.m_damages.m_lightning + " lightning.");
             return true;
         }
@@ -1161,12 +1161,12 @@ namespace MaceThunderbrand
 
         void AddThunderbrandRecipe(ItemDrop result, string baseName, string stationName, int stationLevel)
         {
-            ItemDrop core = Item(baseName);
+            ItemDrop baseItem = Item(baseName);
             CraftingStation station = Station(stationName);
             // An unknown station name falls back to the forge. If the forge itself is missing, the
             // recipe is skipped.
             if (station == null && stationName != "forge") station = Station("forge");
-            if (result == null || core == null || station == null)
+            if (result == null || baseItem == null || station == null)
             {
                 Logger.LogWarning("Recipe skipped for " + baseName);
                 return;
@@ -1175,7 +1175,7 @@ namespace MaceThunderbrand
             List<Piece.Requirement> reqs = new List<Piece.Requirement>();
             // The base mace is always the first requirement: one of it, never more per upgrade
             // level.
-            reqs.Add(Req(core, 1, 0));
+            reqs.Add(Req(baseItem, 1, 0));
             AddMaterial(reqs, RecipeItem1.Value, RecipeAmount1.Value, RecipePerLevel1.Value);
             AddMaterial(reqs, RecipeItem2.Value, RecipeAmount2.Value, RecipePerLevel2.Value);
 
@@ -1469,9 +1469,9 @@ namespace MaceThunderbrand
                 // mesh does and moves with it.
                 child.transform.SetParent(mf.transform, false);
                 child.AddComponent<MeshFilter>().sharedMesh = headMesh;
-                MeshRenderer r2 = child.AddComponent<MeshRenderer>();
-                r2.shadowCastingMode = renderer.shadowCastingMode;
-                r2.receiveShadows = renderer.receiveShadows;
+                MeshRenderer glowRenderer = child.AddComponent<MeshRenderer>();
+                glowRenderer.shadowCastingMode = renderer.shadowCastingMode;
+                glowRenderer.receiveShadows = renderer.receiveShadows;
 
                 Material[] src = renderer.sharedMaterials;
                 Material[] mats = new Material[src.Length];
@@ -1510,7 +1510,7 @@ namespace MaceThunderbrand
                             + "): " + (used ? "electric cracks applied" : "no emission map on this shader, using the even tint"));
                     mats[i] = custom;
                 }
-                r2.sharedMaterials = mats;
+                glowRenderer.sharedMaterials = mats;
                 painted++;
             }
             return painted;
@@ -1546,7 +1546,7 @@ namespace MaceThunderbrand
         internal static void SyncTwoHanded()
         {
             ObjectDB db = ObjectDB.instance;
-            if (db == null || db.m_items == null || AutoBases.Count == 0)
+            if (db == null || db.m_items == null || CloneBases.Count == 0)
                 return;
 
             string setting = TwoHandedSecondaryFrom != null && TwoHandedSecondaryFrom.Value != null ? TwoHandedSecondaryFrom.Value.Trim() : "auto";
@@ -1559,8 +1559,8 @@ namespace MaceThunderbrand
             bool sourceHasAttack = source != null && source.m_attack != null && !string.IsNullOrEmpty(source.m_attack.m_attackAnimation);
 
             int count = 0;
-            List<string> categories = new List<string>();
-            foreach (KeyValuePair<string, string> pair in AutoBases)
+            List<string> attackNotes = new List<string>();
+            foreach (KeyValuePair<string, string> pair in CloneBases)
             {
                 GameObject prefab = db.GetItemPrefab(pair.Key);
                 GameObject basePrefab = db.GetItemPrefab(pair.Value);
@@ -1580,29 +1580,29 @@ namespace MaceThunderbrand
                 // The main attack (left mouse): the one of the sledge it was made from; one that has
                 // none, only the ground slam, or is held differently from the Flametal Sledgehammer
                 // gets the Flametal Sledgehammer's main attack instead, so both buttons swing.
-                bool forFlametalMain = false;
+                bool useFlametalMain = false;
                 string mainReason = "the plain sledge's";
                 // Without a source that has a main attack, the main attack always comes from the
                 // plain sledge. A sledge that has none keeps the clone's attack unchanged.
                 if (source != null && sourceHasAttack)
                 {
-                    if (mainSetting == "flametal") { forFlametalMain = true; mainReason = "chosen in the config"; }
+                    if (mainSetting == "flametal") { useFlametalMain = true; mainReason = "chosen in the config"; }
                     else if (mainSetting != "own")
                     {
-                        if (!baseHasAttack) { forFlametalMain = true; mainReason = "the plain sledge has none"; }
+                        if (!baseHasAttack) { useFlametalMain = true; mainReason = "the plain sledge has none"; }
                         else if (baseShared.m_animationState != source.m_animationState)
                         {
-                            forFlametalMain = true;
+                            useFlametalMain = true;
                             mainReason = "the plain sledge is held differently (" + baseShared.m_animationState + " against " + source.m_animationState + ")";
                         }
                         else if (baseShared.m_attack.m_attackAnimation == source.m_secondaryAttack.m_attackAnimation)
                         {
-                            forFlametalMain = true;
+                            useFlametalMain = true;
                             mainReason = "the plain sledge's main attack is the ground slam";
                         }
                     }
                 }
-                if (forFlametalMain)
+                if (useFlametalMain)
                 {
                     // Clone gives each Thunderbrand mace its own attack object, so changing one
                     // never changes the source item or the other clones.
@@ -1622,7 +1622,7 @@ namespace MaceThunderbrand
                     if (mine.m_animationState != source.m_animationState)
                         mainReason = mainReason + "; held differently from " + sourceName + ", so its secondary may not play";
                 }
-                categories.Add(pair.Key + ": main " + AttackName(mine.m_attack) + " (" + mainReason + "), secondary "
+                attackNotes.Add(pair.Key + ": main " + AttackName(mine.m_attack) + " (" + mainReason + "), secondary "
                     + AttackName(mine.m_secondaryAttack) + ", held as " + mine.m_animationState);
             }
 
@@ -1636,7 +1636,7 @@ namespace MaceThunderbrand
                     + " (main " + AttackName(source.m_attack) + ", secondary " + AttackName(source.m_secondaryAttack) + ", held as " + source.m_animationState + ")");
             else if (!none)
                 LogSecondaryCandidates(db, setting);
-            foreach (string c in categories)
+            foreach (string c in attackNotes)
                 Log.LogInfo("[TwoHanded] " + c);
         }
 
