@@ -114,7 +114,7 @@ namespace MaceThunderbrand
         /// at full strength and adds a glow around it; a wider one softens the core too.</summary>
         private static float[] Blur(float[] src, int radius)
         {
-            float[] outv = new float[src.Length];
+            float[] dst = new float[src.Length];
             float n = (2 * radius + 1) * (2 * radius + 1);
             for (int y = 0; y < Size; y++)
                 for (int x = 0; x < Size; x++)
@@ -124,9 +124,9 @@ namespace MaceThunderbrand
                         for (int dx = -radius; dx <= radius; dx++)
                             sum += src[((y + dy + Size) % Size) * Size + (x + dx + Size) % Size];
                     float blurred = Mathf.Min(1f, sum / n * 2f);
-                    outv[y * Size + x] = radius > 1 ? blurred : Mathf.Max(blurred, src[y * Size + x]);
+                    dst[y * Size + x] = radius > 1 ? blurred : Mathf.Max(blurred, src[y * Size + x]);
                 }
-            return outv;
+            return dst;
         }
     }
 }

@@ -33,12 +33,12 @@ namespace MaceThunderbrand
         private ArcEmitter emitter;
         private ParticleSystem sparks;
         private Light glow;
-        private float t;
+        private float age;
         private float seed;
         /// <summary>
         /// Set once the charge runs out, so the arcs and sparks are switched off only once.
         /// </summary>
-        private bool out_;
+        private bool ranOut;
 
         private void Start()
         {
@@ -106,25 +106,25 @@ namespace MaceThunderbrand
 
         private void Update()
         {
-            t += Time.deltaTime;
-            if (!out_ && t >= Seconds)
+            age += Time.deltaTime;
+            if (!ranOut && age >= Seconds)
             {
-                out_ = true;
+                ranOut = true;
                 if (emitter != null) emitter.Active = false;
-                if (sparks != null) { ParticleSystem.EmissionModule m = sparks.emission; m.enabled = false; }
+                if (sparks != null) { ParticleSystem.EmissionModule em = sparks.emission; em.enabled = false; }
             }
             // Arc strength stays full until the last 1.5 seconds, then drops towards 0.25.
-            if (emitter != null && !out_) emitter.Strength = Mathf.Clamp01((Seconds - t) / 1.5f + 0.25f);
+            if (emitter != null && !ranOut) emitter.Strength = Mathf.Clamp01((Seconds - age) / 1.5f + 0.25f);
             if (glow != null)
             {
                 // The light fades in over 0.15 seconds and out over the last 1.5, with Perlin
                 // flicker on top.
-                float fade = Mathf.Clamp01((Seconds - t) / 1.5f + 0.2f) * Mathf.Clamp01(t / 0.15f);
-                float flick = Mathf.PerlinNoise(seed, t * 18f);
+                float fade = Mathf.Clamp01((Seconds - age) / 1.5f + 0.2f) * Mathf.Clamp01(age / 0.15f);
+                float flick = Mathf.PerlinNoise(seed, age * 18f);
                 glow.intensity = Plugin.ShockLight.Value * 2f * fade * (0.3f + 1.1f * flick * flick);
             }
             // The object lives 2 seconds past Seconds so sparks already emitted can die out.
-            if (t >= Seconds + 2f) Destroy(gameObject);
+            if (age >= Seconds + 2f) Destroy(gameObject);
         }
     }
 }

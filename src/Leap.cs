@@ -28,7 +28,7 @@ namespace MaceThunderbrand
         /// </summary>
         private static float jumpPressed = -10f;
         private static float lastGrounded = -10f;
-        private static float lastLanded = -10f;
+        private static float lastFlightEnd = -10f;
         private static float prevVy;
         /// <summary>
         /// False until one physics step has recorded prevVy, so the launch test never compares with
@@ -170,7 +170,7 @@ namespace MaceThunderbrand
         private static void TryLaunch(Player p, Rigidbody body, Vector3 vel)
         {
             // The cooldown counts from the end of the last flight, landed or not.
-            if (flying || Time.time - lastLanded < Plugin.LeapCooldown.Value)
+            if (flying || Time.time - lastFlightEnd < Plugin.LeapCooldown.Value)
             {
                 return;
             }
@@ -281,12 +281,12 @@ namespace MaceThunderbrand
                 {
                     // Speed that just reaches the apex from here; 2 m below under 9.81 gives about
                     // 6.3 m/s.
-                    float vz = Mathf.Sqrt(2f * gravity * left);
+                    float vy = Mathf.Sqrt(2f * gravity * left);
                     // Written back only when off by over 0.05 m/s, so small physics changes are
                     // left alone.
-                    if (Mathf.Abs(vel.y - vz) > 0.05f)
+                    if (Mathf.Abs(vel.y - vy) > 0.05f)
                     {
-                        vel.y = vz;
+                        vel.y = vy;
                         body.velocity = vel;
                     }
                 }
@@ -296,13 +296,13 @@ namespace MaceThunderbrand
             // so the landing is not measured as a fall from the apex.
             if (airField != null)
             {
-                object b = airField.GetValue(p);
-                float apex = Mathf.Max(launchY, at.y);
+                object fallStart = airField.GetValue(p);
+                float fallStartCap = Mathf.Max(launchY, at.y);
                 // Only a float value is lowered; a higher recorded fall start is pulled down,
                 // never raised.
-                if (b is float && (float)b > apex)
+                if (fallStart is float && (float)fallStart > fallStartCap)
                 {
-                    airField.SetValue(p, apex);
+                    airField.SetValue(p, fallStartCap);
                 }
             }
             // Landing counts only after 0.3 s, so the take-off step still on the ground does not
@@ -326,7 +326,7 @@ namespace MaceThunderbrand
         {
             flying = false;
             // Set on every end, so the cooldown also follows an aborted flight.
-            lastLanded = Time.time;
+            lastFlightEnd = Time.time;
             if (trail != null)
             {
                 trail.Stop();

@@ -16,7 +16,7 @@ namespace MaceThunderbrand
         /// <summary>
         /// Starts far enough in the past that the first call is never inside the 0.3 s window.
         /// </summary>
-        private static float last = -10f;
+        private static float lastPlayed = -10f;
         private static bool animatorLogged;
         private static bool playFailedLogged;
         /// <summary>
@@ -140,11 +140,11 @@ namespace MaceThunderbrand
             }
             // Time.time is in seconds; a second hit 0.2 s after the first is dropped, one 0.3 s
             // after is played.
-            if (Time.time - last < 0.3f)
+            if (Time.time - lastPlayed < 0.3f)
             {
                 return;
             }
-            last = Time.time;
+            lastPlayed = Time.time;
             string name = item.m_dropPrefab.name;
             // Played here first, then sent, so the thrower sees the impact without waiting on the
             // network.
@@ -261,10 +261,10 @@ namespace MaceThunderbrand
                 return;
             }
             // Both projectile hit lists are replayed; an empty or missing one is skipped.
-            string[] hits = { "m_hitEffects", "m_spawnOnHitEffects" };
-            for (int i = 0; i < hits.Length; i++)
+            string[] hitLists = { "m_hitEffects", "m_spawnOnHitEffects" };
+            for (int i = 0; i < hitLists.Length; i++)
             {
-                EffectList list = Get<EffectList>(p, hits[i]);
+                EffectList list = Get<EffectList>(p, hitLists[i]);
                 if (HasEffects(list))
                 {
                     list.Create(point, rot, null, 1f, -1, default(ZDOID));

@@ -138,8 +138,7 @@ namespace MaceThunderbrand
             // A hit point near the world origin is treated as unset, and the attacker's centre is
             // used.
             Vector3 burst = hit != null && hit.m_point.sqrMagnitude > 0.01f ? hit.m_point : point;
-            Vector3 from3 = (-dir + Vector3.up * 0.4f);
-            ThunderbrandFX.SpawnImpactShared(burst, from3);
+            ThunderbrandFX.SpawnImpactShared(burst, -dir + Vector3.up * 0.4f);
             ThunderbrandShock.ShockShared(attacker);
         }
     }

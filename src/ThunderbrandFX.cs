@@ -99,11 +99,11 @@ namespace MaceThunderbrand
                     // Bolts come 0.06 to 0.15 s apart, about 7 to 16 a second, regardless of frame
                     // rate.
                     nextBolt = Time.time + UnityEngine.Random.Range(0.06f, 0.15f);
-                    Vector3 p2 = Vector3.Lerp(cb, ct, UnityEngine.Random.value);
+                    Vector3 boltStart = Vector3.Lerp(cb, ct, UnityEngine.Random.value);
                     // Arc scale is clamped to 0.3..3 here as everywhere else, so a config of 10
                     // acts like 3.
                     float len = UnityEngine.Random.Range(0.3f, 0.7f) * Mathf.Clamp(Plugin.ArcScale.Value, 0.3f, 3f);
-                    BoltFlash.Spawn(p2, p2 + UnityEngine.Random.onUnitSphere * len, 0.02f, 0.12f, len * 0.2f, 6);
+                    BoltFlash.Spawn(boltStart, boltStart + UnityEngine.Random.onUnitSphere * len, 0.02f, 0.12f, len * 0.2f, 6);
                 }
             }
 
@@ -373,25 +373,25 @@ namespace MaceThunderbrand
     {
         public float Duration = 0.25f;
 
-        private Light l;
+        private Light fadingLight;
         private float start;
-        private float t;
+        private float elapsed;
 
         private void Start()
         {
-            l = GetComponent<Light>();
+            fadingLight = GetComponent<Light>();
             // A missing light leaves the component idle; Update returns early.
-            start = l != null ? l.intensity : 0f;
+            start = fadingLight != null ? fadingLight.intensity : 0f;
         }
 
         private void Update()
         {
-            if (l == null) return;
-            t += Time.deltaTime;
+            if (fadingLight == null) return;
+            elapsed += Time.deltaTime;
             // Duration is floored at 0.01 to avoid dividing by zero.
-            l.intensity = Mathf.Lerp(start, 0f, t / Mathf.Max(0.01f, Duration));
+            fadingLight.intensity = Mathf.Lerp(start, 0f, elapsed / Mathf.Max(0.01f, Duration));
             // Only the Light is removed; the GameObject stays.
-            if (t >= Duration) Destroy(l);
+            if (elapsed >= Duration) Destroy(fadingLight);
         }
     }
 

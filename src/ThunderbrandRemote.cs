@@ -140,7 +140,7 @@ namespace MaceThunderbrand
             {
                 // Fields are read in the same order SendFx writes them, and all are read before
                 // any early return so a bad package fails inside the try.
-                long sid = pkg.ReadLong();
+                long senderId = pkg.ReadLong();
                 int kind = pkg.ReadInt();
                 Vector3 point = pkg.ReadVector3();
                 Vector3 normal = pkg.ReadVector3();
@@ -152,7 +152,7 @@ namespace MaceThunderbrand
                 Player me = Player.m_localPlayer;
                 // Routed calls sent to everyone also reach the sender, so the player id in the
                 // package is compared to drop our own effects.
-                if (me == null || sid == me.GetPlayerID()) return;   // our own effects are skipped
+                if (me == null || senderId == me.GetPlayerID()) return;   // our own effects are skipped
                 // Compared as squares to avoid a square root: 140 squared is 19600.
                 if ((point - me.transform.position).sqrMagnitude > ShowRange * ShowRange) return;
 
@@ -358,7 +358,7 @@ namespace MaceThunderbrand
     {
         private const int Flying = 1;
         private const int Stuck = 3;
-        private const int Falling = 4;
+        private const int Returning = 4;
 
         private ThunderbrandHead head;
         private Vector3 centerLocal;
@@ -500,14 +500,14 @@ namespace MaceThunderbrand
             transform.position = shown - (transform.TransformPoint(centerLocal) - shown);
         }
 
-        // Puts it away, leaving a spark where it was if it was still falling.
+        // Puts it away, leaving a spark where it was if it was still coming back.
         internal void Finish()
         {
             // The ended flag makes Finish and Remove safe to call more than once and stops Feed
             // and Update after destroying.
             if (ended) return;
             ended = true;
-            if (state == Falling) ThunderbrandFX.SpawnImpact(shown, Vector3.up);
+            if (state == Returning) ThunderbrandFX.SpawnImpact(shown, Vector3.up);
             Object.Destroy(gameObject);
         }
 
@@ -632,7 +632,7 @@ namespace MaceThunderbrand
                 int s = slab[i];
                 // Every slice used here has at least one point, since its index came from one, so
                 // the count is never zero.
-                Vector3 mid = sum[s] / (float)cnt[s];
+                Vector3 mid = sum[s] / cnt[s];
                 Vector3 d = verts[i] - mid;
                 // The along-axis part is dropped so the radius is just the width across the axis.
                 d[axis] = 0f;
@@ -651,13 +651,13 @@ namespace MaceThunderbrand
             else return;
 
             // Measured from the end opposite to the head.
-            float[] s2 = new float[Slices];
-            for (int i = 0; i < Slices; i++) s2[i] = sign > 0f ? rad[i] : rad[Slices - 1 - i];
+            float[] fromHandle = new float[Slices];
+            for (int i = 0; i < Slices; i++) fromHandle[i] = sign > 0f ? rad[i] : rad[Slices - 1 - i];
 
             List<float> baseline = new List<float>();
             // The shaft width is the median of slices 2 to 9 from the handle end, skipping the
             // very end and empty slices.
-            for (int i = 2; i < 10; i++) if (s2[i] > 0f) baseline.Add(s2[i]);
+            for (int i = 2; i < 10; i++) if (fromHandle[i] > 0f) baseline.Add(fromHandle[i]);
             if (baseline.Count == 0) return;
             baseline.Sort();
             float shaft = baseline[baseline.Count / 2];
@@ -666,8 +666,8 @@ namespace MaceThunderbrand
             // and whose next slice stays above 1.4 times it; slice 12 of 24 gives a start of 0.5.
             for (int i = 4; i < Slices; i++)
             {
-                bool headLike = s2[i] > shaft * 1.6f;
-                bool holds = i + 1 >= Slices || s2[i + 1] > shaft * 1.4f || s2[i + 1] <= 0f;
+                bool headLike = fromHandle[i] > shaft * 1.6f;
+                bool holds = i + 1 >= Slices || fromHandle[i + 1] > shaft * 1.4f || fromHandle[i + 1] <= 0f;
                 if (headLike && holds)
                 {
                     start = i / (float)Slices;

@@ -232,11 +232,11 @@ namespace MaceThunderbrand
             // Fallback point 1.5 m ahead at chest height when there is no head to read.
             Vector3 tip = player.transform.position + Vector3.up + player.transform.forward * 1.5f;
             VisEquipment vis = player.GetComponent<VisEquipment>();
-            GameObject head = vis != null ? Traverse.Create(vis).Field("m_rightItemInstance").GetValue<GameObject>() : null;
-            if (head != null)
+            GameObject rightItem = vis != null ? Traverse.Create(vis).Field("m_rightItemInstance").GetValue<GameObject>() : null;
+            if (rightItem != null)
             {
-                ThunderbrandHead h = head.GetComponent<ThunderbrandHead>();
-                if (h != null) tip = head.transform.TransformPoint(h.TipLocal);
+                ThunderbrandHead head = rightItem.GetComponent<ThunderbrandHead>();
+                if (head != null) tip = rightItem.transform.TransformPoint(head.TipLocal);
             }
 
             Vector3 impact;
