@@ -12,7 +12,7 @@ using Debug = UnityEngine.Debug;
 namespace MaceThunderbrand
 {
     /// <summary>
-    /// One group of look settings for the weapon; fields stay null until assigned, the
+    /// One group of look settings for worn gear (armor or capes); fields stay null until assigned, the
     /// null-forgiving initializers only silence nullable warnings.
     /// </summary>
     internal sealed class GearGroup

@@ -136,7 +136,7 @@ namespace MaceThunderbrand
             catch (Exception) { }
         }
 
-        // 不管 StartAttack 抛了什么，装上的二级攻击一定要摘掉。
+        // Whatever StartAttack throws, the secondary attack swapped into the primary slot is always taken out again.
         [HarmonyPriority(Priority.Last)]
         private static Exception Finalizer(Exception __exception, Humanoid __instance, SecondarySwap __state)
         {

@@ -131,7 +131,7 @@ namespace MaceThunderbrand
         private static void Release(Player player, ItemDrop.ItemData item, Transform attachPrefab)
         {
             Vector3 forward = player.GetLookDir();
-            // Example: spawns 0.7 units ahead of the eyes and 0.15 below, so the first ray starts
+            // Spawns 0.7 units ahead of the eyes and 0.15 below, so the first ray starts
             // clear of the thrower's own collider.
             Vector3 start = player.GetEyePoint() + forward * 0.7f + Vector3.down * 0.15f;
 

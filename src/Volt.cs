@@ -246,7 +246,7 @@ namespace MaceThunderbrand
 
         // ---- particles ----------------------------------------------------------------------------------
 
-        // `stretch` draws each spark as a camera-aligned band along its own travel (Unity's StretchedBillboard):
+        // `stretch` draws each spark as a camera-aligned band along its own travel (ParticleSystemRenderMode.Stretch):
         // a weapon tip flung straight at the camera would otherwise shrink to one point and vanish.
         internal static ParticleSystem NewSystem(Transform parent, string name, bool stretch)
         {
